@@ -197,7 +197,7 @@ namespace OpenSketch.Sw
                 // 1e-4 m^2 becomes 100 mm^2, and 0.25 kg becomes 250 g.
                 o["volume_mm3"] = R(mp.Volume * 1e9, 3);
                 o["area_mm2"] = R(mp.SurfaceArea * 1e6, 3);
-                if (mp.CenterOfMass is double[] com) o["center_of_mass"] = Pt(Vec3.From(com, 0) * 1000, 3);
+                if (mp.CenterOfMass is double[] com) o["center_of_mass"] = J.Pt(Vec3.From(com, 0) * 1000, 3);
                 o["mass_g"] = R(mp.Mass * 1000, 3);
             }
             var box = Box(bodies);
@@ -283,7 +283,7 @@ namespace OpenSketch.Sw
                             "fixed", c.IsFixed() ? (object)true : null,
                             "suppressed", c.IsSuppressed() ? (object)true : null,
                             "hidden", c.IsHidden(false) ? (object)true : null,
-                            "position", Pt(pose.T),
+                            "position", J.Pt(pose.T),
                             "matrix", pose.ToList12(),
                             "state", c.IsFixed() ? "fixed" : SketchState(st).Replace("constrained", "defined"));
                 comps.Add(row);

@@ -117,7 +117,7 @@ namespace OpenSketch.Sw
                 case "note":
                 {
                     var at = Pt(act, "at");
-                    var height = Num(act, "height", 3.5);
+                    var height = J.Num(act, "height", 3.5);
                     // Sheet millimetres are turned into metres, both for the position and the text
                     // height; the default height is 3.5 mm.
                     var note = drw.CreateText2(Str(act, "text", ""), at[0] / 1000.0, at[1] / 1000.0, 0,

@@ -445,7 +445,7 @@ namespace OpenSketch.Sw
                     "absorbed", sub != null ? sub.Name : null, "depend_on_it", deps.Count > 0 ? deps : null));
             }
             // A component name given for a document that is not an assembly counts as not found.
-            foreach (string n in comps) { if (Kind(model) != "assembly") { missing.Add(n); continue; } Component c = Component(model, n); gone.Add(J.O("component", c.Name2)); }
+            foreach (string n in comps) { if (Kind(model) != "assembly") { missing.Add(n); continue; } IComponent2 c = Component(model, n); gone.Add(J.O("component", c.Name2)); }
             if (missing.Count > 0) throw new UserError("Not found: " + string.Join(", ", missing) + ". Read the names with sw_get_document.");
             if (dry) return J.O("doc", Ref(model), "dry_run", true, "would_delete", gone,
                 "note", "Features that depend on a deleted one stay and show an error, as in SOLIDWORKS.");

@@ -386,7 +386,7 @@ namespace OpenSketch.Sw {
         }
 
         // An edge of the body nearest a point, in the optional placement's space
-        IEdge FindEdge(List<IBody2> bodies, Dictionary<string, object> r, List<string> notes, Pose? place = null) {
+        IEdge FindEdge(List<IBody2> bodies, Dictionary<string, object> r, List<string> notes = null, Pose? place = null) {
             var point = J.V3(r, "mid") ?? J.V3(r, "point") ?? throw new UserError("An edge reference needs mid: " + Json.Write(r));
             if (place != null) point = ((Pose)place).Apply(point);
             IEdge best = null; double bestDist = double.MaxValue; Vec3 where;

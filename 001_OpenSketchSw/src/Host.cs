@@ -6,7 +6,7 @@ using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
 using Json = OpenSketch.Sw.Core.Json;
 using SolidWorks.Interop.sldworks;
-using static OpenSketch.Sw.Core.Args;
+using static OpenSketch.Sw.Core.J;
 
 namespace OpenSketch.Sw
 {

@@ -49,7 +49,7 @@ namespace OpenSketch.Sw
 
         // ----- planes --------------------------------------------------------
 
-        PlaneTarget ResolvePlane(Ctx c, Dictionary<string, object> spec, Dictionary<string, object> predicted)
+        PlaneTarget ResolvePlane(Ctx c, Dictionary<string, object> spec, Dictionary<string, object> predicted = null)
         {
             string p = Core.J.Str(spec, "ref");
             if (p != null)
@@ -300,7 +300,7 @@ namespace OpenSketch.Sw
         }
 
         void Variants(Ctx c, Dictionary<string, object> f, Dictionary<string, object> row, string what, int count,
-            Func<int, IFeature> make, Func<IFeature, string> looks, int sign)
+            Func<int, IFeature> make, Func<IFeature, string> looks = null, int sign = 0)
         {
             IModelDoc2 m = c.Doc;
             // Volume is taken before each try so that every feature's volume change is measured
