@@ -280,7 +280,7 @@ namespace OpenSketch.Sw
         {
             var v = ViewNamed(drw, Str(act, "view"));
             var pt = Locate(v, act);
-            var radius = Num(act, "radius", 10);
+            var radius = J.Num(act, "radius", 10);
             if (!drw.ActivateView(v.Name)) throw new UserError($"Could not activate {v.Name}.");
             var circle = m.SketchManager.CreateCircleByRadius(pt[0] / 1000.0, pt[1] / 1000.0, 0, radius / 1000.0);
             if (circle == null) throw new UserError("Could not draw the detail circle.");

@@ -485,7 +485,7 @@ namespace OpenSketch.Sw
             var bodies = Bodies(c.Doc);
             if (bodies.Count == 0) throw new Core.UserError("There is no body to work on yet.");
             return Refs(f, faces ? "faces" : "edges").Select(o =>
-                  faces ? FindFace(bodies, Core.J.Obj(o) ?? throw new Core.UserError("A face ref must be an object."), notes, null)
+                  faces ? (object)FindFace(bodies, Core.J.Obj(o) ?? throw new Core.UserError("A face ref must be an object."), notes, null)
                         : FindEdge(bodies, Core.J.Obj(o) ?? throw new Core.UserError("An edge ref must be an object."), notes, null)).ToList();
         }
 

@@ -37,7 +37,7 @@ namespace OpenSketch.Sw.Core
         public static double Num(Dictionary<string, object> d, string key, double def) => AsNum(Get(d, key)) ?? def;
         public static int Int(Dictionary<string, object> d, string key, int def) => AsNum(Get(d, key)) is double x ? (int)Math.Round(x) : def;
 
-        public static bool Bool(Dictionary<string, object> d, string key, bool def) => Get(d, key) switch
+        public static bool Bool(Dictionary<string, object> d, string key, bool def = false) => Get(d, key) switch
         {
             bool b => b,
             string s when bool.TryParse(s, out var b) => b,

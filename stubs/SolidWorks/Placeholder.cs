@@ -1,3 +1,0 @@
-namespace SolidWorks.Interop.sldworks { class Placeholder {} }
-namespace SolidWorks.Interop.swconst { class Placeholder {} }
-namespace SolidWorks.Interop.swpublished { class Placeholder {} }
