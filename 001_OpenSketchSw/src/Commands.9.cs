@@ -263,6 +263,32 @@ namespace OpenSketch.Sw
                 : (moved.Count > 0 || bad.Count > 0 || dimsNotAdded.Count > 0 || cstate == (int)swConstrainedStatus_e.swOverConstrained) ? "warning" : "ok";
             if (cstate == (int)swConstrainedStatus_e.swOverConstrained) row["reason"] = "over defined";
             return made;
+
+            // whichever end of a drawn segment stands at the plan's point
+            ISketchPoint AtP(ISketchPoint a, ISketchPoint b, string id)
+            {
+                var w = map.Sk(plan.Pts[id].U, plan.Pts[id].V);
+                return Math.Abs(a.X - w[0]) + Math.Abs(a.Y - w[1]) <= Math.Abs(b.X - w[0]) + Math.Abs(b.Y - w[1]) ? a : b;
+            }
+            // horizontal and vertical are SOLIDWORKS' sketch axes: swapped a quarter turn off the frame's, lost at other angles
+            string GeoCommand(string g)
+            {
+                bool h = g.IndexOf("horizontal", StringComparison.OrdinalIgnoreCase) >= 0;
+                if (quarter == 0 || !h && g.IndexOf("vertical", StringComparison.OrdinalIgnoreCase) < 0) return g;
+                if (quarter < 0) return null;
+                return h ? g.Replace("HORIZONTAL", "VERTICAL").Replace("horizontal", "vertical") : g.Replace("VERTICAL", "HORIZONTAL").Replace("vertical", "horizontal");
+            }
+            bool Select(List<string> refs)
+            {
+                m.ClearSelection2(true);
+                bool all = true;
+                for (int i = 0; i < refs.Count; i++)
+                    all &= refs[i] == "origin" ? SelectOrigin(m, i > 0)
+                        : PointAt(refs[i], 0) is ISketchPoint p ? SelectEntity(m, p, i > 0, 0)
+                        : made.Segs.TryGetValue(refs[i], out var sg) && SelectEntity(m, sg, i > 0, 0);
+                return all;
+            }
+            int ConstraintCount() => (rm.GetRelations(0) as object[])?.Length ?? 0;
         }
 
         // where a drawing unit goes as a model point
