@@ -149,6 +149,16 @@ namespace OpenSketch.Tests
             finally { restore(); }
         }
 
+        [Fact]
+        public void TheLogRollsOverPastTwoMillionBytesAndKeepsTheLastLines()
+        {
+            File.WriteAllText(Log.FilePath, new string('x', 2_000_001));
+            Log.Write("after the roll-over");
+            Assert.Equal(2_000_001, new FileInfo(Path.Combine(Log.Folder, "log.old.txt")).Length);
+            Assert.EndsWith("after the roll-over", File.ReadAllText(Log.FilePath).TrimEnd());
+            Assert.Equal(Log.Last(2).Last(), File.ReadAllText(Log.FilePath).TrimEnd());
+        }
+
         static object Field(object o, string name) => o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 
         [Fact]

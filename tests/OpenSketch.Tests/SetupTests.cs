@@ -32,18 +32,10 @@ namespace OpenSketch.Tests
             return (p.ExitCode, output.Result);
         }
 
-        // Read in a domain of its own: the test runner's shadow copy would put the window in another folder.
         static string StatusLine()
         {
-            var d = AppDomain.CreateDomain("window", null, new AppDomainSetup { ApplicationBase = Bin });
-            try { d.DoCallBack(ReadStatusLine); return (string)d.GetData("status"); }
-            finally { AppDomain.Unload(d); }
-        }
-
-        static void ReadStatusLine()
-        {
-            using var form = (Form)Activator.CreateInstance(App.GetType("OpenSketch.Sw.App.MainForm"));
-            AppDomain.CurrentDomain.SetData("status", ((Label)form.GetType().GetField("state", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Text);
+            using var form = (Form)Activator.CreateInstance(App.GetType("OpenSketch.Sw.App.MainForm"), true);
+            return ((Label)form.GetType().GetField("state", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Text;
         }
 
         static object Key(string path)
