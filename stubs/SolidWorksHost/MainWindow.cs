@@ -79,9 +79,6 @@ namespace SolidWorks.StandIn
         void BuildMenus()
         {
             menus.Items.Clear();
-            var file = Sub(menus.Items, "File");
-            foreach (var (name, pref) in new[] { ("New Part", 0), ("New Assembly", 1), ("New Drawing", 2) })
-                file.DropDownItems.Add(name, null, (s, e) => Try(name, () => { app.NewDocument(app.GetUserPreferenceStringValue(pref), 0, 0, 0); BuildMenus(); return null; }));
             Sub(Sub(menus.Items, "Tools").DropDownItems, "Macro").DropDownItems.Add("Run", null, (s, e) => RunMacro());
             // An add-in's "Text@Menu" item goes on the menu Menu, for the active document's type only.
             foreach (var item in app.MenuItems.Where(i => i.DocType == DocType))
