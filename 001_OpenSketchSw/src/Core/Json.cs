@@ -26,10 +26,8 @@ namespace OpenSketch.Sw.Core
                 case double d:
                     if (double.IsNaN(d) || double.IsInfinity(d)) throw new ArgumentException("JSON has no " + d.ToString(CultureInfo.InvariantCulture) + ".");
                     sb.Append(d.ToString("R", CultureInfo.InvariantCulture)); break;
-                case float f: Write(sb, (double)f); break;
                 case int or long or short or byte or uint or ulong or decimal:
                     sb.Append(Convert.ToString(v, CultureInfo.InvariantCulture)); break;
-                case Enum e: Str(sb, e.ToString()); break;
                 case IDictionary dict:
                     sb.Append('{');
                     bool first = true;

@@ -19,7 +19,6 @@ namespace OpenSketch.Sw.Core
         public static Vec3 operator -(Vec3 a, Vec3 b) => new Vec3(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vec3 operator -(Vec3 a) => new Vec3(-a.X, -a.Y, -a.Z);
         public static Vec3 operator *(Vec3 a, double k) => new Vec3(a.X * k, a.Y * k, a.Z * k);
-        public static Vec3 operator *(double k, Vec3 a) => a * k;
 
         public double Dot(Vec3 b) => X * b.X + Y * b.Y + Z * b.Z;
         public Vec3 Cross(Vec3 b) => new Vec3(Y * b.Z - Z * b.Y, Z * b.X - X * b.Z, X * b.Y - Y * b.X);
