@@ -17,7 +17,8 @@ static class LinkServer
     static string key, folder;
     static int count;
     static readonly ConcurrentDictionary<string, bool> Sessions = new ConcurrentDictionary<string, bool>();
-    static readonly BlockingCollection<Dictionary<string, object>> Queue = new BlockingCollection<Dictionary<string, object>>();
+    // Guarded by its own lock, so a poll checks its session and takes a command in one step.
+    static readonly Queue<Dictionary<string, object>> Queue = new Queue<Dictionary<string, object>>();
     static readonly ConcurrentDictionary<string, string> Blobs = new ConcurrentDictionary<string, string>();
 
     static int Main(string[] args)
@@ -60,7 +61,7 @@ static class LinkServer
                     // import saves the blob under this name.
                     if (!args.ContainsKey("filename")) args["filename"] = Path.GetFileName(file);
                 }
-                Queue.Add(c);
+                lock (Queue) { Queue.Enqueue(c); Monitor.PulseAll(Queue); }
                 Console.Error.WriteLine("queued " + id + " " + J.Str(c, "op"));
             }
             catch (Exception ex) { Console.Error.WriteLine("not a command: " + ex.Message); }
@@ -78,15 +79,28 @@ static class LinkServer
             if (path == "/mcp/sw/hello")
             {
                 var session = Guid.NewGuid().ToString("N");
-                Sessions[session] = true;
+                // One SOLIDWORKS link per key: a hello ends the sessions before it and wakes their polls.
+                lock (Queue) { foreach (var s in Sessions.Keys) Sessions[s] = false; Sessions[session] = true; Monitor.PulseAll(Queue); }
                 Console.Error.WriteLine("hello " + Read(rq));
                 Reply(ctx, 200, J.O("session", session, "wait", 25));
             }
             else if (path == "/mcp/sw/next")
             {
-                if (!Sessions.ContainsKey(q["session"] ?? "")) { Reply(ctx, 409, J.O("reason", "restarted")); return; }
+                var session = q["session"] ?? "";
+                if (!Sessions.ContainsKey(session)) { Reply(ctx, 409, J.O("reason", "restarted")); return; }
                 int.TryParse(q["wait"], out var wait);
-                if (Queue.TryTake(out var cmd, TimeSpan.FromSeconds(Math.Max(1, Math.Min(55, wait))))) Reply(ctx, 200, cmd);
+                var until = DateTime.UtcNow.AddSeconds(Math.Max(1, Math.Min(55, wait)));
+                Dictionary<string, object> cmd = null;
+                bool live;
+                lock (Queue)
+                {
+                    // A poll of an ended session takes no command: it stays for the current session.
+                    TimeSpan left;
+                    while ((live = Sessions[session]) && Queue.Count == 0 && (left = until - DateTime.UtcNow) > TimeSpan.Zero) Monitor.Wait(Queue, left);
+                    if (live && Queue.Count > 0) cmd = Queue.Dequeue();
+                }
+                if (!live) Reply(ctx, 409, J.O("error", "A newer SOLIDWORKS link said hello with this key; this one has ended."));
+                else if (cmd != null) Reply(ctx, 200, cmd);
                 else Reply(ctx, 204, null);
             }
             else if (path == "/mcp/sw/result")
