@@ -137,8 +137,8 @@ namespace OpenSketch.Sw {
                 // order wins.
                 m = (app.GetOpenDocumentByName(name) as IModelDoc2)
                     ?? OpenDocs().FirstOrDefault(d => string.Equals(d.GetPathName(), name, StringComparison.OrdinalIgnoreCase)
-                        || string.Equals(d.GetTitle(), name, StringComparison.OrdinalIgnoreCase)
-                        || Stem(d.GetTitle()) == Stem(name));
+                        || string.Equals(d.GetTitle(), name, StringComparison.OrdinalIgnoreCase))
+                    ?? OpenDocs().FirstOrDefault(d => Stem(d.GetTitle()) == Stem(name));
                 // A path to a file on disk that no session holds is opened silently rather than
                 // refused. A name that is neither open nor an existing file falls through to the
                 // error.
@@ -330,7 +330,8 @@ namespace OpenSketch.Sw {
             bool ok;
             if (!string.IsNullOrEmpty(path)) {
                 // Save As: the model becomes a copy, which is what 'copy this part' wants.
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                string folder = Path.GetDirectoryName(path);
+                if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
                 ok = m.Extension.SaveAs(path, (int)swconst.swSaveAsVersion_e.swSaveAsCurrentVersion,
                     (int)swconst.swSaveAsOptions_e.swSaveAsOptions_Silent, null, ref err, ref warn);
             } else {

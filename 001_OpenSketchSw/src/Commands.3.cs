@@ -102,7 +102,7 @@ namespace OpenSketch.Sw
                         refs.Add("external");
                     }
                     rels.Add(O("type", Enum.GetName(typeof(swConstraintType_e), rel.GetRelationType())?
-                                .Replace("sw", "").Replace("CONSTRAINT_", "").ToLowerInvariant(),
+                                .ToLowerInvariant().Replace("sw", "").Replace("constrainttype_", "").Replace("constraint_", ""),
                                "refs", refs));
                 }
             }

@@ -20,9 +20,9 @@ namespace OpenSketch.Sw
         // The angular unit the equation manager uses for degrees.
         private const int EquationDegrees = 1;
 
-        // Dimension types as they are sorted here.
-        private const int DimAngular = 1;
-        private const int DimCount = 2;
+        // Dimension types as SOLIDWORKS gives them (1 is a linear one) and as they are sorted here.
+        private const int DimAngular = 2;
+        private const int DimCount = 3;
         private const int DisplayDimDiameter = 6;
 
         /// <summary>The global variables of the document's equations. An identifier that
@@ -185,9 +185,9 @@ namespace OpenSketch.Sw
             // A target holding @ is returned unchecked, so whether such a dimension exists is
             // settled later by SOLIDWORKS.
             if (target.Contains("@")) return target;
-            int dot = target.LastIndexOf('.');
-            // A dot at index 0, or no dot at all, leaves no feature name. The last dot is used so
-            // that "dir2.depth" keeps its own dot in the field.
+            int dot = target.EndsWith(".dir2.depth", StringComparison.OrdinalIgnoreCase) ? target.Length - 11 : target.LastIndexOf('.');
+            // A dot at index 0, or no dot at all, leaves no feature name. The last dot is used,
+            // except before "dir2.depth", which keeps its own dot in the field.
             if (dot <= 0) throw new UserError("target is a dimension (\"D1@Sketch1\") or <feature name>.<field> (\"Boss-Extrude1.depth\").");
             IFeature f = Feature(m, target.Substring(0, dot));
             if (f == null) throw new UserError("No feature " + target.Substring(0, dot) + ".");

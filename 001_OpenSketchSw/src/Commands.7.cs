@@ -93,12 +93,13 @@ namespace OpenSketch.Sw {
             // written.
             m.ClearSelection2(true);
             // 3 = silent copy; no dialog must appear on the VM's desktop
-            bool ok = m.Extension.SaveAs(path, 0, 3, null, ref err, ref warn);
-            // Restores the user's active document only when a different one was active; a hidden
-            // document opened here is closed again so it does not stay in the session.
-            if (active != null && !ReferenceEquals(active, m)) {
+            bool ok;
+            try { ok = m.Extension.SaveAs(path, 0, 3, null, ref err, ref warn); }
+            finally {
+                // Restores the user's active document only when a different one was active; a
+                // hidden document opened here is closed again so it does not stay in the session.
                 if (opened) app.CloseDoc(m.GetTitle());
-                Activate(active);
+                if (active != null && !ReferenceEquals(active, m)) Activate(active);
             }
             // The temp file is deleted whether the save failed or the read threw, so nothing
             // accumulates in the temp folder.
@@ -126,13 +127,13 @@ namespace OpenSketch.Sw {
                 if (parts.ContainsKey(k)) return;
                 int stamp = mm.GetUpdateStamp();
                 var row = J.O(new object[] { "stamp", (double)stamp, "title", Stem(mm.GetTitle()) });
+                // A part with no bodies is marked empty and never uploaded; its instances are
+                // skipped further down.
+                if (Bodies(mm).Count == 0) { row["empty"] = true; parts[k] = row; return; }
                 // A part whose update stamp equals the one the client already holds sends only its
                 // row with no file, so an unchanged part is not exported again. The stamp travels
                 // as a JSON double and is compared after casting back to int.
                 if (have.TryGetValue(k, out var prior) && prior is double pd && (int)pd == stamp) { parts[k] = row; return; }
-                // A part with no bodies is marked empty and never uploaded; its instances are
-                // skipped further down.
-                if (Bodies(mm).Count == 0) { row["empty"] = true; parts[k] = row; return; }
                 // File names are numbered per call (p1.step, p2.step, ...) and are unique within
                 // one reply.
                 var file = "p" + (++seq) + ".step";

@@ -196,7 +196,7 @@ namespace OpenSketch.Sw
                     double want = d.Value;
                     // SOLIDWORKS gives the dimension a name of its own; the one the plan
                     // wrote is the one its equations use, so it is set first.
-                    if (!string.IsNullOrEmpty(d.Name)) { try { dim.Name = d.Name; } catch { } }
+                    if (!string.IsNullOrEmpty(d.Name)) { try { dim.Name = d.Name; } catch (Exception ex) { notes.Add($"{d.Source}: SOLIDWORKS would not name it {d.Name} ({ex.Message})"); } }
                     if (d.Driven) dim.DrivenState = (int)swDimensionDrivenState_e.swDimensionDriven; // measure, never overrides
                     else if (Math.Abs(read - want) < 1e-6 * Math.Max(1, Math.Abs(want)))
                         dim.SetSystemValue3(angle ? Units.Rad(want) : want * 0.001, (int)swSetValueInConfiguration_e.swSetValue_InThisConfiguration, null);

@@ -79,8 +79,8 @@ namespace OpenSketch.Sw
                 // A part given by name rather than path is matched by exact title, then by title,
                 // case-insensitively, then by stem, so an open document can stand in for a file.
                 var open = (app.GetOpenDocumentByName(part) as IModelDoc2)
-                           ?? OpenDocs().FirstOrDefault(d => string.Equals(d.GetTitle(), part, StringComparison.OrdinalIgnoreCase)
-                                                             || Stem(d.GetTitle()) == Stem(part));
+                           ?? OpenDocs().FirstOrDefault(d => string.Equals(d.GetTitle(), part, StringComparison.OrdinalIgnoreCase))
+                           ?? OpenDocs().FirstOrDefault(d => Stem(d.GetTitle()) == Stem(part));
                 if (open == null) throw new UserError("No file or open document '" + part + "'.", null);
                 if (string.IsNullOrEmpty(open.GetPathName()))
                     throw new UserError(open.GetTitle() + " was never saved: sw_save it with a path first.", null);

@@ -59,9 +59,9 @@ namespace OpenSketch.Sw
         {
             if (Current != null)
             {
-                // A host for the same SOLIDWORKS or the same mode is reused; anything else stops
-                // the old one first, keeping one link per process.
-                if (ReferenceEquals(Current.App, app) || Current.Mode == mode) return Current;
+                // A host for the same SOLIDWORKS is reused; another SOLIDWORKS stops the old one
+                // first, keeping one link per process.
+                if (ReferenceEquals(Current.App, app)) return Current;
                 Current.Stop();
             }
             Current = new Host(app, mode);

@@ -36,8 +36,8 @@ namespace OpenSketch.Sw
                     }
                     catch (Exception ex) { Log.Write("LoadAddIn failed: " + ex.Message); }
                 }
-                // Reuses the existing host's mode so a host already started by the add-in is
-                // returned rather than replaced.
+                // Reuses the existing host's mode; a host already started by the add-in for this
+                // SOLIDWORKS is returned rather than replaced.
                 Host host = Host.Start(app, Host.Current?.Mode ?? "macro");
                 if (!host.Running && Settings.Key.StartsWith("oss_")) host.Connect();
                 host.ShowWindow();

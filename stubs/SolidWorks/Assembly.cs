@@ -58,8 +58,8 @@ namespace SolidWorks.Interop.sldworks
                 { Specific = new IMate2 { Type = type, Ents = sel.Select(s => new MateEntity2 { ReferenceComponent = s.Comp }).ToArray() } }, MateNames[type]);
             Features.Remove(mate);
             mate.Parent = folder; folder.Subs.Add(mate);
-            if (type == 5) mate.AddDim(distance, 0);
-            if (type == 6) mate.AddDim(angle, 1);
+            if (type == 5) mate.AddDim(distance, 1);
+            if (type == 6) mate.AddDim(angle, 2);
             return mate;
         }
     }

@@ -328,7 +328,7 @@ namespace SolidWorks.Interop.sldworks
             {
                 var d = Doc.Dimension(Lhs(Rows[i]));
                 double v = Eval(i, 0);
-                if (d != null && !Bad(v)) d.Value = d.Kind == 1 ? v * Math.PI / 180 : d.Kind == 2 ? v : v / 1000;
+                if (d != null && !Bad(v)) d.Value = d.Kind == 2 ? v * Math.PI / 180 : d.Kind == 3 ? v : v / 1000;
             }
         }
 
@@ -345,7 +345,7 @@ namespace SolidWorks.Interop.sldworks
         {
             for (int i = 0; i < Rows.Count; i++) if (string.Equals(Lhs(Rows[i]), name, StringComparison.OrdinalIgnoreCase) && !name.Contains("@")) return Eval(i, depth + 1);
             var d = Doc.Dimension(name) ?? throw new ArgumentException(name);
-            return d.Kind == 1 ? d.Value * 180 / Math.PI : d.Kind == 2 ? d.Value : d.Value * 1000;
+            return d.Kind == 2 ? d.Value * 180 / Math.PI : d.Kind == 3 ? d.Value : d.Value * 1000;
         }
 
         // Numbers (with a unit), "names", + - * / ^, brackets and the functions equations take.
@@ -473,7 +473,7 @@ namespace SolidWorks.Interop.sldworks
     {
         public string Name;
         public double Value;
-        public int Kind;              // 0 length (m), 1 angle (rad), 2 count
+        public int Kind;              // 1 length (m), 2 angle (rad), 3 count
         public int Driven;
         public IFeature Feature;
         public string FullName => Name + "@" + Feature?.Name;
@@ -528,7 +528,7 @@ namespace SolidWorks.Interop.sldworks
             double d = (type & 8) == 0 ? 0 : (type & 256) != 0 ? -distance : distance;
             var f = Make("Plane", "RefPlane", new List<IFeature>());
             f.Specific = new IRefPlane(new[] { b.O[0] + b.N[0] * d, b.O[1] + b.N[1] * d, b.O[2] + b.N[2] * d }, b.X, b.N);
-            if ((type & 8) != 0) f.AddDim(distance, 0);
+            if ((type & 8) != 0) f.AddDim(distance, 1);
             return f;
         }
 
@@ -537,8 +537,8 @@ namespace SolidWorks.Interop.sldworks
             var sk = Sketches();
             if (sk.Count == 0) return null;
             var f = Make(name, type, sk);
-            if (t1 != (int)swEndConditions_e.swEndCondThroughAll) f.AddDim(d1, 0);
-            if (!single) f.AddDim(d2, 0);
+            if (t1 != (int)swEndConditions_e.swEndCondThroughAll) f.AddDim(d1, 1);
+            if (!single) f.AddDim(d2, 1);
             return f;
         }
         public IFeature FeatureExtrusion3(bool single, bool flip, bool dir, int t1, int t2, double d1, double d2, params object[] rest) => Extrude("Boss-Extrude", "Extrusion", single, t1, d1, d2);
@@ -549,7 +549,7 @@ namespace SolidWorks.Interop.sldworks
             var sk = Sketches();
             if (sk.Count != 1 || !Doc.Selection.Items.Any(s => s.Obj is ISketchLine)) return null;
             var f = Make(cut ? "Cut-Revolve" : "Revolve", cut ? "RevCut" : "Revolution", sk);
-            f.AddDim(a1, 1);
+            f.AddDim(a1, 2);
             return f;
         }
 
@@ -582,15 +582,15 @@ namespace SolidWorks.Interop.sldworks
         {
             if (!Marked(1).Any() || !Marked(4).Any()) return null;
             var f = Make("LPattern", "LPattern", new List<IFeature>());
-            f.AddDim(s1, 0); f.AddDim(n1, 2);
-            if (n2 > 1) { f.AddDim(s2, 0); f.AddDim(n2, 2); }
+            f.AddDim(s1, 1); f.AddDim(n1, 3);
+            if (n2 > 1) { f.AddDim(s2, 1); f.AddDim(n2, 3); }
             return f;
         }
         public object FeatureCircularPattern5(int n, double step, bool flip, params object[] rest)
         {
             if (!Marked(1).Any() || !Marked(4).Any()) return null;
             var f = Make("CirPattern", "CirPattern", new List<IFeature>());
-            f.AddDim(step, 1); f.AddDim(n, 2);
+            f.AddDim(step, 2); f.AddDim(n, 3);
             return f;
         }
     }

@@ -96,7 +96,7 @@ namespace SolidWorks.Interop.sldworks
         public object Dimension(string how, List<object> ents, ISldWorks app)
         {
             if (ents.Count == 0 || ents.Count > 2 || ents.Any(e => At(e) == null)) return null;
-            double v; int kind = 0, display = 0;
+            double v; int kind = 1, display = 0;
             var line = ents[0] as ISketchLine; var arc = ents[0] as ISketchArc;
             if (how == "diameter" || how == "radius")
             {
@@ -121,7 +121,7 @@ namespace SolidWorks.Interop.sldworks
                 else if (how == "vertical") v = Math.Abs(p[1] - q[1]);
                 else if (l1 != null && l2 != null && Math.Abs(l1.Dir()[0] * l2.Dir()[1] - l1.Dir()[1] * l2.Dir()[0]) > 1e-9)
                 {
-                    v = Math.Acos(Math.Max(-1, Math.Min(1, l1.Dir()[0] * l2.Dir()[0] + l1.Dir()[1] * l2.Dir()[1]))); kind = 1;
+                    v = Math.Acos(Math.Max(-1, Math.Min(1, l1.Dir()[0] * l2.Dir()[0] + l1.Dir()[1] * l2.Dir()[1]))); kind = 2;
                 }
                 else if (l1 != null || l2 != null)
                 {

@@ -123,6 +123,10 @@ namespace OpenSketch.Tests
                 // A SOLIDWORKS that cannot load the add-in: the launcher goes on with a host of its own.
                 launcher.Start(new SldWorks());
                 Assert.Equal("macro", Host.Current.Mode);
+                // Another SOLIDWORKS, say after a restart: the host is for it, not the old one.
+                var restarted = new SldWorks();
+                launcher.Start(restarted);
+                Assert.Same(restarted, Host.Current.App);
             }
             finally { undo(); }
         }

@@ -125,6 +125,12 @@ namespace OpenSketch.Tests
             Assert.Equal("thick", Run("set_parameter", @"{""name"":""thick"",""remove"":true}")["removed"]);
             Assert.StartsWith("A variable name is", Err("set_parameter", @"{""name"":""1x"",""expression"":""3""}").Message);
             Assert.Equal("No feature Nope.", Err("set_equation", @"{""target"":""Nope.depth"",""expression"":""3""}").Message);
+            // A feature's field picks its own dimension by type: lengths, angles and counts.
+            Run("add_features", @"{""features"":[{""type"":""linear_pattern"",""features"":[""Sketch1""],""direction"":""X"",""count"":3,""spacing"":10,""direction2"":""Y"",""count2"":2,""spacing2"":15},
+                {""type"":""circular_pattern"",""features"":[""Sketch1""],""axis"":""Y"",""count"":4}]}");
+            Assert.Equal("\"D2@LPattern1\" = 5", J.Str(Run("set_equation", @"{""target"":""LPattern1.count"",""expression"":""5""}"), "equation"));
+            Assert.Equal("\"D3@LPattern1\" = 25", J.Str(Run("set_equation", @"{""target"":""LPattern1.dir2.depth"",""expression"":""25""}"), "equation"));
+            Assert.Equal("\"D1@CirPattern1\" = 45", J.Str(Run("set_equation", @"{""target"":""CirPattern1.angle"",""expression"":""45""}"), "equation"));
         }
 
         [Fact]
