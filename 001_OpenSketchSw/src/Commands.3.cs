@@ -151,14 +151,14 @@ namespace OpenSketch.Sw
                 IDimension d = dd.GetDimension2(0);
                 if (d != null)
                 {
-                    bool isAngle = d.GetType() == (int)swDimensionParamType_e.swDimensionParamTypeDoubleAngular;
+                    bool isAngle = d.GetType() == (int)swDimensionParamType_e.swDimensionParamTypeDoubleAngular, isCount = d.GetType() == DimCount;
                     var sv = d.GetSystemValue3((int)swInConfigurationOpts_e.swThisConfiguration, null) as double[];
                     // The value for the active configuration is preferred; SystemValue is the
                     // fallback when that array is missing or empty.
                     double si = sv != null && sv.Length != 0 ? sv[0] : d.SystemValue;
                     into.Add(O("name", d.FullName,
-                              "value", R(isAngle ? Units.Deg(si) : si * 1000),
-                              "unit", isAngle ? "deg" : "mm",
+                              "value", R(isAngle ? Units.Deg(si) : isCount ? si : si * 1000),
+                              "unit", isAngle ? "deg" : isCount ? null : "mm",
                               "driven", d.DrivenState == (int)swDimensionDrivenState_e.swDrivenStateDriven ? (object)true : null));
                 }
                 dd = f.GetNextDisplayDimension(dd) as IDisplayDimension;

@@ -255,7 +255,7 @@ namespace OpenSketch.Sw
             {
                 string all = string.Join(", ", lengths.Concat(angles).Concat(counts).Select(d =>
                     string.Format("{0} = {1:0.###}", d.FullName, d.GetType() == DimAngular ?
-                        Units.Deg(d.SystemValue) : d.SystemValue * 1000)));
+                        Units.Deg(d.SystemValue) : d.GetType() == DimCount ? d.SystemValue : d.SystemValue * 1000)));
                 throw new UserError("No " + field + " dimension on " + f.Name + ". Its dimensions: " + all + ". Give one of them as target.");
             }
             // The result has the same "D1@Sketch1" form the equation manager uses.
@@ -433,7 +433,7 @@ namespace OpenSketch.Sw
 
             r = J.O("doc", Ref(host), "title", host.GetTitle(), "features", made,
                 "body", Body(host),
-                "made", made.Count(row => J.Str((Dictionary<string, object>)row, "state", null) != "error"),
+                "made", made.Count(row => J.Str((Dictionary<string, object>)row, "state", null) != "error" && !((Dictionary<string, object>)row).ContainsKey("equation")),
                 "of", features.Count);
             if (host2 != null) r["note"] = "Edited in its own window; the assembly " + host2.GetTitle() + " was rebuilt. Save the part with sw_save.";
             if (refused != null)

@@ -131,6 +131,10 @@ namespace OpenSketch.Tests
             Assert.Equal("\"D2@LPattern1\" = 5", J.Str(Run("set_equation", @"{""target"":""LPattern1.count"",""expression"":""5""}"), "equation"));
             Assert.Equal("\"D3@LPattern1\" = 25", J.Str(Run("set_equation", @"{""target"":""LPattern1.dir2.depth"",""expression"":""25""}"), "equation"));
             Assert.Equal("\"D1@CirPattern1\" = 45", J.Str(Run("set_equation", @"{""target"":""CirPattern1.angle"",""expression"":""45""}"), "equation"));
+            Assert.Contains(J.Arr(Run("read"), "dimensions"), d => J.Str(J.Obj(d), "name") == "D2@LPattern1" && J.Num(J.Obj(d), "value", 0) == 5);
+            // A refused feature equation is a warning row of its own, not one more feature made.
+            var made = Run("add_features", @"{""features"":[{""type"":""plane"",""offset"":5,""eq"":{""nonsense"":""3""}}]}");
+            Assert.Equal((1.0, "warning"), (J.Num(made, "made", 0), Row(made, "features", 1)["state"]));
         }
 
         [Fact]
