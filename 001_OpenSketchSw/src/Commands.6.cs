@@ -185,7 +185,7 @@ namespace OpenSketch.Sw
             // A target holding @ is returned unchecked, so whether such a dimension exists is
             // settled later by SOLIDWORKS.
             if (target.Contains("@")) return target;
-            int dot = target.EndsWith(".dir2.depth", StringComparison.OrdinalIgnoreCase) ? target.Length - 11 : target.LastIndexOf('.');
+            int dot = target.EndsWith(".dir2.depth", StringComparison.OrdinalIgnoreCase) ? target.Length - ".dir2.depth".Length : target.LastIndexOf('.');
             // A dot at index 0, or no dot at all, leaves no feature name. The last dot is used,
             // except before "dir2.depth", which keeps its own dot in the field.
             if (dot <= 0) throw new UserError("target is a dimension (\"D1@Sketch1\") or <feature name>.<field> (\"Boss-Extrude1.depth\").");
