@@ -38,7 +38,7 @@ namespace SolidWorks.Interop.swconst
     public enum swSetValueInConfiguration_e { swSetValue_InThisConfiguration }
     // The add-in reads a driven dimension under both names.
     public enum swDimensionDrivenState_e { swDimensionDriven = 1, swDrivenStateDriven = 1 }
-    // Commands.6.cs: 1 linear, DimAngular = 2, DimCount = 3.
+    // Commands.EquationsAndFeatures.cs: 1 linear, DimAngular = 2, DimCount = 3.
     public enum swDimensionParamType_e { swDimensionParamTypeDoubleAngular = 2 }
     public enum swEquationMgrStatus_e { swEquationSolved = 0 }
     public enum swBodyType_e { swSolidBody = 0 }
