@@ -149,7 +149,7 @@ namespace OpenSketch.Sw
                 }
 
                 // The model's dimensions that are marked for drawing, onto the sheet.
-                int nBy = 0;
+                int dimsInserted = 0;
                 if (J.Bool(a, "dimensions", true))
                 {
                     try
@@ -158,8 +158,8 @@ namespace OpenSketch.Sw
                             (int)swImportModelItemsSource_e.swImportModelItemsFromEntireModel,
                             (int)swInsertAnnotation_e.swInsertDimensionsMarkedForDrawing,
                             true, false, false, true) as object[];
-                        nBy = inserted != null ? inserted.Length : 0;
-                        if (nBy == 0)
+                        dimsInserted = inserted != null ? inserted.Length : 0;
+                        if (dimsInserted == 0)
                             notes.Add("No model dimensions came in: none are marked for drawing, or the views do not show the faces they belong to.");
                         else ArrangeDimensions(drw, dwg);
                     }
@@ -169,11 +169,11 @@ namespace OpenSketch.Sw
                 // Title-block properties: DRAWN, APPROVED and the rest. The
                 // template's title block reads these names.
                 List<object> titleProps = new List<object>();
-                Dictionary<string, object> pp = J.Obj(a, "properties");
-                if (pp != null && pp.Count > 0)
+                Dictionary<string, object> propsWanted = J.Obj(a, "properties");
+                if (propsWanted != null && propsWanted.Count > 0)
                 {
                     CustomPropertyManager cpm = drw.Extension.get_CustomPropertyManager("");
-                    foreach (KeyValuePair<string, object> kv in pp)
+                    foreach (KeyValuePair<string, object> kv in propsWanted)
                     {
                         string v = Convert.ToString(kv.Value, CultureInfo.InvariantCulture) ?? "";
                         int r = cpm.Add3(kv.Key, (int)swCustomInfoType_e.swCustomInfoText, v,
@@ -205,7 +205,7 @@ namespace OpenSketch.Sw
                 dwg.EditRebuild();
                 drw.ViewZoomtofit2();
 
-                List<object> outView = new List<object>();
+                List<object> viewRows = new List<object>();
                 List<string> off = new List<string>();
                 IView sheetView = dwg.GetFirstView() as IView;
                 // The first view is the sheet itself, so the walk starts at the view after it. The
@@ -219,7 +219,7 @@ namespace OpenSketch.Sw
                         // An outline past any sheet edge (the sheet is measured in mm from the
                         // lower left corner) lists the view as off the sheet.
                         if (r[0] < 0 || r[1] < 0 || r[2] * 1000 > sw || r[3] * 1000 > sh) off.Add(vname); }
-                    outView.Add(o);
+                    viewRows.Add(o);
                 }
                 if (off.Count > 0) notes.Add("Off the sheet: " + string.Join(", ", off) + ". Use a larger sheet or a smaller scale.");
 
@@ -250,8 +250,8 @@ namespace OpenSketch.Sw
                     "model", modelPath, "template", template,
                     "sheet", J.O("size", sheetName, "width_mm", Math.Round(sw, 1), "height_mm", Math.Round(sh, 1),
                         "scale", Num(n) + ":" + Num(d), "projection", thirdAngle ? "third angle" : "first angle"),
-                    "model_size_mm", J.L(Math.Round(ext[0], 1), Math.Round(ext[1], 1), Math.Round(ext[2], 1)), "views", outView,
-                    "dimensions", nBy, "properties", titleProps.Count > 0 ? titleProps : null,
+                    "model_size_mm", J.L(Math.Round(ext[0], 1), Math.Round(ext[1], 1), Math.Round(ext[2], 1)), "views", viewRows,
+                    "dimensions", dimsInserted, "properties", titleProps.Count > 0 ? titleProps : null,
                     "active", "The drawing is now the active document.",
                     "notes", notes.Count > 0 ? notes : null);
             }
@@ -328,13 +328,13 @@ namespace OpenSketch.Sw
                 List<double[]> boxes = views.Select(Box).Where(x => x != null).ToList();
                 if (boxes.Count > 0)
                 {
-                    double l = boxes.Min(x => x[0]), t = boxes.Min(x => x[1]), r = boxes.Max(x => x[2]), b = boxes.Max(x => x[3]);
+                    double l = boxes.Min(x => x[0]), bottom = boxes.Min(x => x[1]), r = boxes.Max(x => x[2]), top = boxes.Max(x => x[3]);
                     double[] g = GroupArea(sw, sh);
                     // The whole group is moved so that the centre of the boxes' union lands on the
                     // centre of the group area.
-                    MoveGroup(front, groupRest, (g[0] + g[2]) / 2 - (l + r) / 2, (g[1] + g[3]) / 2 - (t + b) / 2);
-                    if (r - l > g[2] - g[0] || b - t > g[3] - g[1])
-                        notes.Add("The views need " + Num(r - l) + " x " + Num(b - t) + " mm at this scale; the drawing area is "
+                    MoveGroup(front, groupRest, (g[0] + g[2]) / 2 - (l + r) / 2, (g[1] + g[3]) / 2 - (bottom + top) / 2);
+                    if (r - l > g[2] - g[0] || top - bottom > g[3] - g[1])
+                        notes.Add("The views need " + Num(r - l) + " x " + Num(top - bottom) + " mm at this scale; the drawing area is "
                             + Num(g[2] - g[0]) + " x " + Num(g[3] - g[1]) + " mm. Use a smaller scale or a larger sheet.");
                 }
                 double[] bi = Box(iso);

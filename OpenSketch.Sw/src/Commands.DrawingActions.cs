@@ -144,27 +144,27 @@ namespace OpenSketch.Sw
                     var sheet = drw.GetCurrentSheet() as ISheet
                         ?? throw new UserError("No sheet.");
                     var p = sheet.GetProperties2() as double[] ?? throw new UserError("Could not read the sheet.");
-                    var size = Arr(act, "scale");
+                    var scale = Arr(act, "scale");
                     // Sheet properties come back as an array: p[0] and p[1] are passed back
                     // unchanged, p[2]:p[3] is the current scale, p[4] the projection flag, and
                     // p[5], p[6] and p[7] are passed back as they were. Without a two-number
                     // "scale" the current ratio is kept, so only the named settings change.
                     double num = p[2], den = p[3];
-                    if (size != null && size.Count == 2)
+                    if (scale != null && scale.Count == 2)
                     {
-                        num = System.Convert.ToDouble(size[0], CultureInfo.InvariantCulture);
-                        den = System.Convert.ToDouble(size[1], CultureInfo.InvariantCulture);
+                        num = System.Convert.ToDouble(scale[0], CultureInfo.InvariantCulture);
+                        den = System.Convert.ToDouble(scale[1], CultureInfo.InvariantCulture);
                     }
                     var proj = Str(act, "projection");
                     // A "projection" of "first" gives true and any other given value gives false;
                     // with none given, the sheet's current setting (p[4]) is kept.
-                    var thirdAngle = proj != null ? proj == "first" : p[4] != 0;
+                    var firstAngle = proj != null ? proj == "first" : p[4] != 0;
                     // Every other sheet property is written back as it was read; p[7] may be
                     // absent in a shorter array, and then false is passed.
-                    sheet.SetProperties2((int)p[0], (int)p[1], num, den, thirdAngle, p[5], p[6], p.Length > 7 && p[7] != 0);
+                    sheet.SetProperties2((int)p[0], (int)p[1], num, den, firstAngle, p[5], p[6], p.Length > 7 && p[7] != 0);
                     drw.EditRebuild();
                     return O("scale", Num(num) + ":" + Num(den),
-                        "projection", thirdAngle ? "first angle" : "third angle");
+                        "projection", firstAngle ? "first angle" : "third angle");
                 }
                 case "bom":
                     return ActBom(m, drw, act);
@@ -308,8 +308,8 @@ namespace OpenSketch.Sw
             var at = Pt(act, "at");
             var type = Str(act, "type", "top");
             // Any type other than "parts" or "indented" gives a top-level list.
-            var kind = (swBomType_e)(type == "parts" ? (int)swBomType_e.swBomType_PartsOnly
-                : type == "indented" ? (int)swBomType_e.swBomType_Indented : (int)swBomType_e.swBomType_TopLevelOnly);
+            var kind = type == "parts" ? swBomType_e.swBomType_PartsOnly
+                : type == "indented" ? swBomType_e.swBomType_Indented : swBomType_e.swBomType_TopLevelOnly;
             var template = BomTemplate();
             if (v.InsertBomTable4(true, at[0] / 1000.0, at[1] / 1000.0, (int)swBOMConfigurationAnchorType_e.swBOMConfigurationAnchor_TopRight,
                     (int)kind, "", template ?? "", false, kind == swBomType_e.swBomType_Indented ? 1 : 0, false) == null)
@@ -350,9 +350,9 @@ namespace OpenSketch.Sw
                     // template wins, even if a later one holds bom-standard.
                     var found = Directory.GetFiles(p, "*.sldbomtbt");
                     // bom-standard first, else any template found there.
-                    var any = found.FirstOrDefault(f => Path.GetFileName(f).StartsWith("bom-standard", StringComparison.OrdinalIgnoreCase))
+                    var template = found.FirstOrDefault(f => Path.GetFileName(f).StartsWith("bom-standard", StringComparison.OrdinalIgnoreCase))
                         ?? found.FirstOrDefault();
-                    if (any != null) return any;
+                    if (template != null) return template;
                 }
                 catch (Exception) { /* an unreadable path is not a reason to fail */ }
             }

@@ -340,13 +340,13 @@ namespace OpenSketch.Sw
                 {
                     // Rollback returns the items it could not undo, so an empty list means
                     // everything the batch made was removed.
-                    List<string> undone = journal.Rollback();
+                    List<string> notRemoved = journal.Rollback();
                     // "completed" is n because steps 0 to n-1 succeeded and step n is the one that
                     // failed.
                     var report = J.O("ok", false, "completed", n, "failed",
                         J.O("index", n, "op", op, "error", error, "report", r),
-                        "rolled_back", undone.Count == 0, "results", completed);
-                    if (undone.Count > 0) report["not_removed"] = undone;
+                        "rolled_back", notRemoved.Count == 0, "results", completed);
+                    if (notRemoved.Count > 0) report["not_removed"] = notRemoved;
                     else report["note"] = "Everything the batch made was removed again. Fix that step and send the whole batch again.";
                     throw new UserError("Step " + n + " (" + op + ") failed: " + error, report);
                 }
@@ -387,7 +387,7 @@ namespace OpenSketch.Sw
 
         private Dictionary<string, object> AddFeatures(Dictionary<string, object> a, Journal journal)
         {
-            IModelDoc2 host = PartDoc(a, out IModelDoc2 host2);
+            IModelDoc2 host = PartDoc(a, out IModelDoc2 owner);
             var c = new Ctx { Doc = host, Journal = journal };
             List<object> features = J.Arr(a, "features") ?? throw new UserError("features is missing.");
             var made = new List<object>();
@@ -396,7 +396,6 @@ namespace OpenSketch.Sw
 
             // The whole call is one undo step, so one Ctrl+Z takes back all of it.
             host.Extension.StartRecordingUndoObject();
-            Dictionary<string, object> r;
             try
             {
                 foreach (object f0 in features)
@@ -429,18 +428,18 @@ namespace OpenSketch.Sw
             host.EditRebuild3();
             // When the part was opened from an assembly, the assembly is activated and rebuilt so
             // that it shows the change.
-            if (host2 != null) { Activate(host2); host2.EditRebuild3(); }
+            if (owner != null) { Activate(owner); owner.EditRebuild3(); }
 
-            r = J.O("doc", Ref(host), "title", host.GetTitle(), "features", made,
+            var r = J.O("doc", Ref(host), "title", host.GetTitle(), "features", made,
                 "body", Body(host),
                 "made", made.Count(row => J.Str((Dictionary<string, object>)row, "state", null) != "error" && !((Dictionary<string, object>)row).ContainsKey("equation")),
                 "of", features.Count);
-            if (host2 != null) r["note"] = "Edited in its own window; the assembly " + host2.GetTitle() + " was rebuilt. Save the part with sw_save.";
+            if (owner != null) r["note"] = "Edited in its own window; the assembly " + owner.GetTitle() + " was rebuilt. Save the part with sw_save.";
             if (refused != null)
             {
                 r["stopped_at"] = refused;
                 // The result is thrown with the error so the caller sees which features were made.
-                // They are not undone.
+                // They are not notRemoved.
                 throw new UserError("Stopped at " + refused + ". The features before it were made and kept.", r);
             }
             return r;
@@ -491,13 +490,13 @@ namespace OpenSketch.Sw
                     throw new UserError(type + " is not a feature type the add-in can make.");
             }
 
-            string made0 = J.Str(row, "name", null);
-            if (made0 != null)
+            string madeName = J.Str(row, "name", null);
+            if (madeName != null)
             {
-                IFeature feat = Feature(c.Doc, made0);
+                IFeature feat = Feature(c.Doc, madeName);
                 string wanted = J.Str(f, "name", null);
                 // Holes keep the name the wizard gave them.
-                if (feat != null && !string.IsNullOrEmpty(wanted) && wanted != made0 && type != "hole")
+                if (feat != null && !string.IsNullOrEmpty(wanted) && wanted != madeName && type != "hole")
                     try { feat.Name = wanted; row["name"] = feat.Name; } catch (Exception) { }
                 if (feat != null && J.Bool(f, "suppressed", false))
                 {
@@ -562,7 +561,7 @@ namespace OpenSketch.Sw
             return Math.Abs(got - want) <= tol;
         }
 
-        private SolidWorks.Interop.sldworks.IFeature Named(Ctx c, string idOrName, string what)
+        private IFeature Named(Ctx c, string idOrName, string what)
         {
             if (string.IsNullOrEmpty(idOrName)) throw new UserError(what + " is missing.");
             // An id made in this call wins over a tree feature of the same name. Anything else is
