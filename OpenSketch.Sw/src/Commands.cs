@@ -64,7 +64,7 @@ namespace OpenSketch.Sw
             var plain = make(false);
             var flipped = make(true);
             // On a tie the untransposed matrix is used.
-            return off(flipped) < off(plain) ? (IMathTransform)flipped : (IMathTransform)plain;
+            return off(flipped) < off(plain) ? flipped : plain;
         }
 
         Dictionary<string, object> InsertComponent(Dictionary<string, object> a, Journal journal)
@@ -115,7 +115,7 @@ namespace OpenSketch.Sw
             var pose = Pose.FromEuler(position, rotation);
             // The component is inserted at the origin and then moved by setting its transform,
             // which also gives it the rotation.
-            comp.Transform2 = (MathTransform)(object)Transform(pose);
+            comp.Transform2 = (MathTransform)Transform(pose);
 
             doc.ClearSelection2(true);
             // An explicit "fixed" always wins; without it only the first component in the assembly
@@ -169,7 +169,7 @@ namespace OpenSketch.Sw
         MateRef Resolve(IModelDoc2 asmDoc, Dictionary<string, object> r)
         {
             string comp = J.Str(r, "component");
-            string kind; var e = Ent(r, out kind);
+            var e = Ent(r, out string kind);
             if (comp == null)
             {
                 // A reference with no component can only name a standard plane of the assembly;
@@ -193,12 +193,12 @@ namespace OpenSketch.Sw
             var bodies = CompBodies(c);
             if (bodies.Count == 0)
                 throw new UserError(comp + " has no solid body.", null);
-            var asName = PoseOf(c);
+            var compPose = PoseOf(c);
 
             // The search runs first with coordinates taken as the assembly's, then mapped through
             // the component's pose; a not-found in the first pass is swallowed, one in the second
             // propagates.
-            foreach (Pose? place in new Pose?[] { null, asName })
+            foreach (Pose? place in new Pose?[] { null, compPose })
             {
                 try
                 {
@@ -263,8 +263,7 @@ namespace OpenSketch.Sw
                     if (System.Math.Abs(System.Math.Abs(d.Dot(u)) - 1.0) > 1e-6) continue;
                     // |(pt − q) × d| is the distance from the given point to the face axis, since
                     // d is a unit vector: a point 3 mm off the axis gives 3.
-                    var w = pt - q; w = w.Cross(d);
-                    double off = w.Length;
+                    double off = (pt - q).Cross(d).Length;
                     if (off < bestOff) { bestOff = off; best = f; }
                 }
             // The nearest axis must lie within 0.02 mm of the given point, or the search fails and
@@ -296,11 +295,11 @@ namespace OpenSketch.Sw
             var second = Resolve(doc, refs[1]);
 
             // swMateType_e: COINCIDENT 0, CONCENTRIC 1, PERPENDICULAR 2, PARALLEL 3, DISTANCE 5, ANGLE 6, LOCK 16.
-            int t = type switch { "coincident" => 0, "concentric" => 1, "parallel" => 3, "perpendicular" => 2, "lock" => 16,
+            int mateType = type switch { "coincident" => 0, "concentric" => 1, "parallel" => 3, "perpendicular" => 2, "lock" => 16,
                                   "distance" => 5, "angle" => 6,
                                   "limit_distance" => 5, "limit_angle" => 6,
                                   _ => -1 };
-            if (t < 0) throw new UserError(type + " mates are not made in SOLIDWORKS by this add-in (coupler and contact are OpenSketch-only).", null);
+            if (mateType < 0) throw new UserError(type + " mates are not made in SOLIDWORKS by this add-in (coupler and contact are OpenSketch-only).", null);
 
             double dist = 0.0, dmin = 0.0, dmax = 0.0, ang = 0.0, amin = 0.0, amax = 0.0;
             // Distances come in mm and SOLIDWORKS takes metres; a fixed distance sets min and max
@@ -335,7 +334,7 @@ namespace OpenSketch.Sw
 
                 int error = 0;
                 // The argument order is max before min for both distance and angle.
-                var mb = asm.AddMate5(t, MateAlign(al), flip, dist, dmax, dmin, 1.0, 1.0, ang, amax, amin,
+                var mb = asm.AddMate5(mateType, MateAlign(al), flip, dist, dmax, dmin, 1.0, 1.0, ang, amax, amin,
                                       false, false, (int)swMateWidthOptions_e.swMateWidth_Centered, out error);
                 doc.ClearSelection2(true);
                 if (mb == null || error != (int)swAddMateError_e.swAddMateError_NoError)
@@ -352,13 +351,12 @@ namespace OpenSketch.Sw
                 // unless the error is overridden, which is reported as a warning.
                 doc.EditRebuild3();
                 var mfeat = (IFeature)mb;
-                bool over;
-                int mrej = mfeat.GetErrorCode2(out over);
+                int code = mfeat.GetErrorCode2(out bool warningOnly);
                 // A mate that solved with an error only when overridden is kept and reported as a
                 // warning.
-                if (mrej != 0 && !over)
+                if (code != 0 && !warningOnly)
                 {
-                    why += " " + al + ": " + ErrorText(mrej) + ";";
+                    why += " " + al + ": " + ErrorText(code) + ";";
                     DeleteFeature(doc, mfeat.Name, false);
                     doc.EditRebuild3();
                     continue;
@@ -369,7 +367,7 @@ namespace OpenSketch.Sw
                 if (!string.IsNullOrEmpty(name)) try { mfeat.Name = name; } catch (Exception) { }
                 journal?.Feature(doc, mfeat.Name);
                 return J.O("doc", Ref(doc), "mate", mfeat.Name, "type", type, "align", al,
-                    "state", mrej != 0 ? "warning" : "ok", "reason", mrej != 0 ? ErrorText(mrej) : null,
+                    "state", code != 0 ? "warning" : "ok", "reason", code != 0 ? ErrorText(code) : null,
                     "between", J.L(first.What, second.What),
                     "tried", why.Length > 0 ? why.Trim() : null,
                     "components", MatedPlaces(doc, first.Comp, second.Comp));
@@ -381,15 +379,15 @@ namespace OpenSketch.Sw
         // solved assembly, so a call can confirm the layout rather than trust its maths.
         List<object> MatedPlaces(IModelDoc2 m, params IComponent2[] cs)
         {
-            var outp = new List<object>();
+            var places = new List<object>();
             foreach (var c in cs)
             {
                 // Standard-plane references carry no component and are skipped.
                 if (c == null) continue;
                 var pose = PoseOf(c);
-                outp.Add(J.O("component", c.Name2, "position", J.Pt(pose.T, 4), "matrix", pose.ToList12()));
+                places.Add(J.O("component", c.Name2, "position", J.Pt(pose.T, 4), "matrix", pose.ToList12()));
             }
-            return outp;
+            return places;
         }
 
         // A hinge is made as a concentric mate of the two axes, optionally a coincident mate of
@@ -398,28 +396,28 @@ namespace OpenSketch.Sw
         {
             // Checked here because AddMate sends a hinge straight to this method before its own
             // ref count check.
-            if ((J.Arr(mate, "refs") ?? new List<object>()).Select(o => J.Obj(o)).ToList().Count != 2)
+            if ((J.Arr(mate, "refs") ?? new List<object>()).Count != 2)
                 throw new UserError("A hinge takes two axes in refs.", null);
-            var out_ = new List<object>();
-            var c = J.O("type", "concentric", "refs", J.Arr(mate, "refs"), "align", J.Str(mate, "align", "auto"));
+            var made = new List<object>();
+            var concentric = J.O("type", "concentric", "refs", J.Arr(mate, "refs"), "align", J.Str(mate, "align", "auto"));
             // Each part goes through AddMate, so a concentric failure throws before planes or the
             // limit are made, and later failures leave the earlier mates in place.
-            out_.Add(AddMate(J.O("doc", Ref(m), "mate", c), journal));
+            made.Add(AddMate(J.O("doc", Ref(m), "mate", concentric), journal));
             // The two planes are mated coincident and anti-aligned.
             var planes = J.Arr(mate, "planes");
             if (planes != null && planes.Count == 2)
             {
-                var p = J.O("type", "coincident", "refs", planes, "align", "anti");
-                out_.Add(AddMate(J.O("doc", Ref(m), "mate", p), journal));
+                var coincident = J.O("type", "coincident", "refs", planes, "align", "anti");
+                made.Add(AddMate(J.O("doc", Ref(m), "mate", coincident), journal));
             }
             var angles = J.Arr(mate, "angle_refs");
             // The angle limit is made only when both refs and both bounds are given.
             if (angles != null && angles.Count == 2 && J.Has(mate, "angle_min") && J.Has(mate, "angle_max"))
             {
-                var l = J.O("type", "limit_angle", "refs", angles, "min", J.Num(mate, "angle_min", 0.0), "max", J.Num(mate, "angle_max", 0.0));
-                out_.Add(AddMate(J.O("doc", Ref(m), "mate", l), journal));
+                var limit = J.O("type", "limit_angle", "refs", angles, "min", J.Num(mate, "angle_min", 0.0), "max", J.Num(mate, "angle_max", 0.0));
+                made.Add(AddMate(J.O("doc", Ref(m), "mate", limit), journal));
             }
-            return J.O("doc", Ref(m), "type", "hinge", "made_as", out_,
+            return J.O("doc", Ref(m), "type", "hinge", "made_as", made,
                        "note", "Made as its standard mates (concentric, coincident, angle limit), which hold the same motion as a Hinge mate.");
         }
     }
