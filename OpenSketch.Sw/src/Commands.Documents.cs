@@ -181,26 +181,26 @@ namespace OpenSketch.Sw {
         // The part a command edits: 'part', or one component of an assembly.
         private IModelDoc2 PartDoc(Dictionary<string, object> a, out IModelDoc2 owner) {
             owner = null;
-            var asm = Doc(a);
+            var doc = Doc(a);
             var comp = J.Str(a, "component");
             if (!string.IsNullOrEmpty(comp)) {
-                if (Kind(asm) != "assembly")
-                    throw new UserError("component is for assemblies; this document is a " + Kind(asm) + ".");
+                if (Kind(doc) != "assembly")
+                    throw new UserError("component is for assemblies; this document is a " + Kind(doc) + ".");
                 // The component is edited in its own part file, which is found by path. owner
                 // records the assembly it came from.
-                string path = Component(asm, comp).GetPathName();
-                owner = asm;
+                string path = Component(doc, comp).GetPathName();
+                owner = doc;
                 var m = (app.GetOpenDocumentByName(path) as IModelDoc2) ?? OpenFile(path);
                 // A hidden background copy would be re-saved. Open a window.
                 if (!m.Visible) m = OpenFile(path);
                 Activate(m);
                 return m;
             }
-            if (Kind(asm) != "part")
-                throw new UserError(asm.GetTitle() + " is a " + Kind(asm) +
+            if (Kind(doc) != "part")
+                throw new UserError(doc.GetTitle() + " is a " + Kind(doc) +
                     ": give a part, or component=<name> for one part of an assembly.");
-            Activate(asm);
-            return asm;
+            Activate(doc);
+            return doc;
         }
 
         private SolidWorks.Interop.sldworks.IComponent2 Component(IModelDoc2 asmDoc, string name) {
@@ -210,9 +210,9 @@ namespace OpenSketch.Sw {
             // GetComponents can return null, which is treated as no components. Matching by leaf
             // name accepts "Fastener-1" for "Assem1/Fastener-1".
             var all = (asm.GetComponents(false) as object[] ?? new object[0]);
-            foreach (SolidWorks.Interop.sldworks.IComponent2 i in all)
-                if (string.Equals(i.Name2, name, StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(Leaf(i.Name2), name, StringComparison.OrdinalIgnoreCase)) return i;
+            foreach (SolidWorks.Interop.sldworks.IComponent2 each in all)
+                if (string.Equals(each.Name2, name, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(Leaf(each.Name2), name, StringComparison.OrdinalIgnoreCase)) return each;
             throw new UserError("No component '" + name + "' in " + asmDoc.GetTitle() +
                 ". Components: " + string.Join(", ", all.Cast<SolidWorks.Interop.sldworks.IComponent2>()
                     .Select(x => x.Name2).Take(40)) + ".");
@@ -224,17 +224,17 @@ namespace OpenSketch.Sw {
             return slash < 0 ? n : n.Substring(slash + 1);
         }
 
-        // --- 0. Orientation -------------------------------------------------
+        // --- Orientation ----------------------------------------------------
         // Cheap, and the first thing Claude reads before it decides what to do.
 
         private Dictionary<string, object> Status() {
             var current = app.ActiveDoc as IModelDoc2;
             var list = new List<object>();
-            int silent = 0;
+            int background = 0;
             foreach (var m in OpenDocs()) {
                 // Background copies are counted, not listed, so they never appear in docs, yet the
                 // count tells Claude they exist.
-                if (!m.Visible) { silent++; continue; }   // component copies are SOLIDWORKS' business
+                if (!m.Visible) { background++; continue; }   // component copies are SOLIDWORKS' business
                 list.Add(J.O("doc", Ref(m), "title", m.GetTitle(), "kind", Kind(m),
                     "active", ReferenceEquals(m, current), "unsaved", m.GetSaveFlag(),
                     "saved_as", string.IsNullOrEmpty(m.GetPathName()) ? null : m.GetPathName()));
@@ -243,11 +243,11 @@ namespace OpenSketch.Sw {
                 "addin_version", Host.Version,
                 "docs", list,
                 "active", current == null ? null : Ref(current),
-                "loaded_in_background", silent > 0 ? (object)silent : null,
+                "loaded_in_background", background > 0 ? (object)background : null,
                 "units", "mm and degrees (the add-in converts to SOLIDWORKS' metres and radians)");
         }
 
-        // --- 1. Documents ---------------------------------------------------
+        // --- Documents ------------------------------------------------------
         private static string Folder(Dictionary<string, object> a, string sub = null) {
             string f = J.Str(a, "folder");
             if (string.IsNullOrWhiteSpace(f)) {
@@ -361,7 +361,7 @@ namespace OpenSketch.Sw {
                 "features_before", before, "features_now", Tree(m).Count);
         }
 
-        // --- 2. Reading the model -------------------------------------------
+        // --- Reading the model ----------------------------------------------
         private static List<SolidWorks.Interop.sldworks.IFeature> Tree(IModelDoc2 m) {
             var list = new List<SolidWorks.Interop.sldworks.IFeature>();
             var f = m.FirstFeature() as SolidWorks.Interop.sldworks.IFeature;

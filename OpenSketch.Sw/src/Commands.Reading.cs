@@ -57,16 +57,16 @@ namespace OpenSketch.Sw
                             "construction", cons ? (object)true : null));
                         break;
                     case swSketchSegments_e.swSketchARC:
-                        var a = (ISketchArc)seg;
-                        var c = Pid(a.GetCenterPoint2() as ISketchPoint);
-                        if (a.IsCircle() == 1)
-                            ents.Add(O("id", id, "type", "circle", "center", c, "r", R(a.GetRadius() * 1000),
+                        var arc = (ISketchArc)seg;
+                        var c = Pid(arc.GetCenterPoint2() as ISketchPoint);
+                        if (arc.IsCircle() == 1)
+                            ents.Add(O("id", id, "type", "circle", "center", c, "r", R(arc.GetRadius() * 1000),
                                 "construction", cons ? (object)true : null));
                         else
                         {
-                            bool ccw = a.GetRotationDir() == 1;
-                            var s = Pid(a.GetStartPoint2() as ISketchPoint);
-                            var e = Pid(a.GetEndPoint2() as ISketchPoint);
+                            bool ccw = arc.GetRotationDir() == 1;
+                            var s = Pid(arc.GetStartPoint2() as ISketchPoint);
+                            var e = Pid(arc.GetEndPoint2() as ISketchPoint);
                             // The arc is always reported counter-clockwise: when SolidWorks stores
                             // it clockwise, start and end are swapped so a reader can sweep from
                             // start to end the same way every time.
@@ -219,8 +219,8 @@ namespace OpenSketch.Sw
         private static List<IBody2> Bodies(IModelDoc2 m)
         {
             var outp = new List<IBody2>();
-            // swSolidBody = 0, visible only
-            if (m is IPartDoc pd && pd.GetBodies2(0, true) is object[] arr)
+            // visible only
+            if (m is IPartDoc pd && pd.GetBodies2((int)swBodyType_e.swSolidBody, true) is object[] arr)
                 foreach (object o in arr) if (o is IBody2 b) outp.Add(b);
             return outp;
         }
@@ -330,8 +330,8 @@ namespace OpenSketch.Sw
             Vec3 Apply(Vec3 p)
             {
                 var pt = (IMathPoint)math.CreatePoint(p.Arr());
-                var @out = (IMathPoint)pt.MultiplyTransform(xf);
-                return Vec3.From((double[])@out.ArrayData, 0);
+                var moved = (IMathPoint)pt.MultiplyTransform(xf);
+                return Vec3.From((double[])moved.ArrayData, 0);
             }
             // A component with no transform sits at the origin unrotated.
             if (xf == null) return Pose.Identity;
@@ -450,7 +450,7 @@ namespace OpenSketch.Sw
         {
             var d = DrawingDoc(a);
             var drw = (IDrawingDoc)d;
-            var actions = (List<object>)Arr(a, "actions") ?? new List<object>();
+            var actions = Arr(a, "actions") ?? new List<object>();
             var done = new List<object>();
             // Actions run in order and stop at the first failure; edits already made stay in the
             // drawing.

@@ -99,7 +99,7 @@ namespace OpenSketch.Sw
             {
                 int oe = 0, ow = 0;
                 app.OpenDoc6(file, file.ToLowerInvariant().EndsWith(".sldasm") ? (int)swDocumentTypes_e.swDocASSEMBLY
-                                                                               : (int)swDocumentTypes_e.swDocPART, 1, "", ref oe, ref ow);
+                                                                               : (int)swDocumentTypes_e.swDocPART, (int)swOpenDocOptions_e.swOpenDocOptions_Silent, "", ref oe, ref ow);
                 // OpenDoc6 makes the opened file the active document, and AddComponent5 and the
                 // selections below must run on the assembly.
                 Activate(doc);
