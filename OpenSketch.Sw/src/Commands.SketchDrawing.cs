@@ -11,24 +11,24 @@ namespace OpenSketch.Sw
     {
         // ----------------------------------------------------------- sketch
 
-        // one argument per thing DrawInto genuinely takes; a wrapper class to
-        // hold them adds nothing and the knock-on edit reads no better
+        // one argument per thing DrawInto takes; a wrapper class to hold them
+        // adds nothing
         #pragma warning disable S107
         private SketchMade DrawInto(Ctx c, Dictionary<string, object> f, Dictionary<string, object> row, SketchPlan plan, PlaneTarget target, ISketch sk)
         #pragma warning restore S107
         {
             var m = c.Doc;
-            var swSketch = m.SketchManager;
+            var sm = m.SketchManager;
             var made = new SketchMade { Plan = plan, Os = target.Os, PlaneEntity = target.Entity, PlaneSpec = J.Obj(f, "plane") };
             var notes = new List<string>(plan.Notes);
             if (target.Note != null) notes.Add(target.Note);
             var map = new Mapper { ModelToSketch = sk.ModelToSketchTransform, Math = math, Os = target.Os };
             map.SketchToModel = (IMathTransform)map.ModelToSketch.Inverse();
             // handedness and the quarter turns, measured from the two axes
-            double[] ox = map.Sk(0, 0), xx = map.Sk(1, 0), zx = map.Sk(0, 1);
+            double[] ox = map.Sk(0, 0), xx = map.Sk(1, 0), yx = map.Sk(0, 1);
             // Z part of the cross product of the sketch images of one plane step along u and along
             // v; a negative value means the sketch is mirrored against the plane's own axes.
-            double cross = (xx[0] - ox[0]) * (zx[1] - ox[1]) - (xx[1] - ox[1]) * (zx[0] - ox[0]);
+            double cross = (xx[0] - ox[0]) * (yx[1] - ox[1]) - (xx[1] - ox[1]) * (yx[0] - ox[0]);
             map.Flip = cross < 0;
             double ang = Math.Atan2(xx[1] - ox[1], xx[0] - ox[0]) * 180.0 / Math.PI;
             // Sketch x lies on a 90 degree multiple within 1e-4 deg: 0 for even multiples, 1 for
@@ -43,30 +43,29 @@ namespace OpenSketch.Sw
             var zAxis = Vec3.From((double[])((IMathPoint)((IMathPoint)math.CreatePoint(new[] { 0.0, 0.0, 1.0 })).MultiplyTransform(map.SketchToModel)).ArrayData, 0) * 1000.0 - at;
             made.SwNormal = zAxis.Unit();
 
-            var kinds = new object[plan.Segs.Count];
             pts = new Dictionary<string, List<Func<ISketchPoint>>>();
             var anchor = new Dictionary<string, double[]>();   // where the user put each point
             var skipped = new List<string>();
             // With AddToDB on, geometry goes in at the exact coordinates and does not snap to
             // nearby entities; the finally block restores both settings even when a create call
             // throws.
-            swSketch.AddToDB = true;
-            swSketch.DisplayWhenAdded = false;
+            sm.AddToDB = true;
+            sm.DisplayWhenAdded = false;
             try
             {
                 for (int i = 0; i < plan.Segs.Count; i++)
                 {
                     var s = plan.Segs[i];
-                    object made_ = null;
+                    object entity = null;
                     switch (s.Kind)
                     {
                         case "line":
                         case "centerline":
                             double[] a = map.Sk(plan.Pts[s.P1].U, plan.Pts[s.P1].V), b = map.Sk(plan.Pts[s.P2].U, plan.Pts[s.P2].V);
-                            made_ = s.Kind == "line"
-                                ? swSketch.CreateLine(a[0], a[1], 0, b[0], b[1], 0)
-                                : swSketch.CreateCenterLine(a[0], a[1], 0, b[0], b[1], 0);
-                            if (made_ is ISketchLine ln)
+                            entity = s.Kind == "line"
+                                ? sm.CreateLine(a[0], a[1], 0, b[0], b[1], 0)
+                                : sm.CreateCenterLine(a[0], a[1], 0, b[0], b[1], 0);
+                            if (entity is ISketchLine ln)
                             {
                                 var lStart = (ISketchPoint)ln.GetStartPoint2();
                                 var lEnd = (ISketchPoint)ln.GetEndPoint2();
@@ -82,15 +81,15 @@ namespace OpenSketch.Sw
                             break;
                         case "circle":
                             double[] cr = map.Sk(plan.Pts[s.C].U, plan.Pts[s.C].V);
-                            made_ = swSketch.CreateCircleByRadius(cr[0], cr[1], 0, s.R * 0.001);
-                            if (made_ is ISketchArc cir) Pt(s.C, () => cir.GetCenterPoint2());
+                            entity = sm.CreateCircleByRadius(cr[0], cr[1], 0, s.R * 0.001);
+                            if (entity is ISketchArc cir) Pt(s.C, () => cir.GetCenterPoint2());
                             break;
                         case "arc":
                             double[] ctr = map.Sk(plan.Pts[s.C].U, plan.Pts[s.C].V), e1 = map.Sk(plan.Pts[s.S].U, plan.Pts[s.S].V), e2 = map.Sk(plan.Pts[s.E].U, plan.Pts[s.E].V);
                             // the chirality of the sketch decides which direction is "counterclockwise"
                             short dir = (short)(map.Flip ? -1 : 1);
-                            made_ = swSketch.CreateArc(ctr[0], ctr[1], 0, e1[0], e1[1], 0, e2[0], e2[1], 0, dir);
-                            if (made_ is ISketchArc arc)
+                            entity = sm.CreateArc(ctr[0], ctr[1], 0, e1[0], e1[1], 0, e2[0], e2[1], 0, dir);
+                            if (entity is ISketchArc arc)
                             {
                                 Pt(s.C, () => arc.GetCenterPoint2());
                                 var aStart = (ISketchPoint)arc.GetStartPoint2();
@@ -104,28 +103,27 @@ namespace OpenSketch.Sw
                             break;
                         case "point":
                             double[] p = map.Sk(plan.Pts[s.P].U, plan.Pts[s.P].V);
-                            made_ = swSketch.CreatePoint(p[0], p[1], 0);
-                            if (made_ is ISketchPoint pt) Pt(s.P, () => pt);
+                            entity = sm.CreatePoint(p[0], p[1], 0);
+                            if (entity is ISketchPoint pt) Pt(s.P, () => pt);
                             break;
                     }
                     // a geometry op SOLIDWORKS refused arrives as a null; the rest of the
                     // sketch still goes in, and what was left out is reported
-                    if (made_ == null) skipped.Add(s.Id);
-                    kinds[i] = made_;
-                    if (made_ is ISketchSegment sg) made.Segs[s.Id] = sg;
+                    if (entity == null) skipped.Add(s.Id);
+                    if (entity is ISketchSegment sg) made.Segs[s.Id] = sg;
                 }
                 // where the user put every point, before a relation moves one
                 foreach (var kv in plan.Pts) anchor[kv.Key] = map.Sk(kv.Value.U, kv.Value.V);
             }
             finally
             {
-                swSketch.AddToDB = false;
-                swSketch.DisplayWhenAdded = true;
+                sm.AddToDB = false;
+                sm.DisplayWhenAdded = true;
             }
 
             // -------------------------------------------------- relations + dims
-            int made_rels = 0, bad_rels = 0;
-            var bad = new List<string>();
+            int relsTried = 0, relsAdded = 0;
+            var relsNotAdded = new List<string>();
             var rm = sk.RelationManager;
             // a point drawn more than once under one id is merged into one point
             foreach (string id in pts.Keys.ToList())
@@ -135,38 +133,38 @@ namespace OpenSketch.Sw
                 // - 1 merges.
                 for (int i = 1; i < refs.Count; i++)
                 {
-                    made_rels++;
+                    relsTried++;
                     m.ClearSelection2(true);
                     var a = PointAt(id, 0);
                     var b = PointAt(id, i);
                     // Both refs already resolve to one point object, so there is nothing to merge
                     // and it counts with the taken relations.
-                    if (a != null && b != null && (object)a == (object)b) { bad_rels++; continue; }
+                    if (a != null && b != null && (object)a == (object)b) { relsAdded++; continue; }
                     if (a != null && b != null && SelectEntity(m, a, false, 0) && SelectEntity(m, b, true, 0) && SelectedCount(m) == 2)
-                    { m.SketchAddConstraints("sgMERGEPOINTS"); bad_rels++; }
-                    else bad.Add("join at " + id);
+                    { m.SketchAddConstraints("sgMERGEPOINTS"); relsAdded++; }
+                    else relsNotAdded.Add("join at " + id);
                 }
             }
             foreach (var rel in plan.Rels)
             {
-                made_rels++;
+                relsTried++;
                 int was = ConstraintCount();
                 try
                 {
                     var cmd = GeoCommand(rel.Sg);
-                    if (cmd == null) { bad.Add($"{rel.What} ({rel.Source}): the sketch's x axis is at {ang:0.##} deg to SOLIDWORKS' here, so horizontal/vertical cannot be added"); continue; }
-                    if (!Select(rel.Refs)) { bad.Add(rel.What + " (" + rel.Source + "): could not select " + string.Join(", ", rel.Refs)); continue; }
+                    if (cmd == null) { relsNotAdded.Add($"{rel.What} ({rel.Source}): the sketch's x axis is at {ang:0.##} deg to SOLIDWORKS' here, so horizontal/vertical cannot be added"); continue; }
+                    if (!Select(rel.Refs)) { relsNotAdded.Add(rel.What + " (" + rel.Source + "): could not select " + string.Join(", ", rel.Refs)); continue; }
                     // whether SOLIDWORKS took the relation shows only in the relation count
                     m.SketchAddConstraints(cmd);
                     // A merge can leave the relation count unchanged, so it is counted on the
                     // command alone; any other relation counts only when the count grew.
-                    if (ConstraintCount() > was || cmd == "sgMERGEPOINTS") bad_rels++;
-                    else bad.Add(rel.What + " (" + rel.Source + "): SOLIDWORKS added no relation (already implied, or it would over-define)");
+                    if (ConstraintCount() > was || cmd == "sgMERGEPOINTS") relsAdded++;
+                    else relsNotAdded.Add(rel.What + " (" + rel.Source + "): SOLIDWORKS added no relation (already implied, or it would over-define)");
                 }
-                catch (Exception e) { bad.Add(rel.What + " (" + rel.Source + "): " + (e is UserError ? e.Message : BridgeClient.Describe(e))); }
+                catch (Exception e) { relsNotAdded.Add(rel.What + " (" + rel.Source + "): " + (e is UserError ? e.Message : BridgeClient.Describe(e))); }
             }
 
-            int made_dims = 0;
+            int dimsAdded = 0;
             var dimMade = new List<(IDimension dim, SketchPlan.Dim spec, double read)>();
             var dimsNotAdded = new List<string>();
             foreach (var d in plan.Dims)
@@ -177,17 +175,17 @@ namespace OpenSketch.Sw
                     if (cmd == null) { dimsNotAdded.Add($"{d.Source}: the sketch's x axis is at {ang:0.##} deg to SOLIDWORKS' here, so a horizontal/vertical dimension cannot be added"); continue; }
                     if (!Select(d.Refs)) { dimsNotAdded.Add(d.Source + ": could not select " + string.Join(", ", d.Refs)); continue; }
                     // the label's place, as a model point in metres
-                    var at2 = DimPos(map, d.LabelU, d.LabelV);
+                    var labelAt = DimPos(map, d.LabelU, d.LabelV);
                     object obj = cmd switch
                     {
-                        "horizontal" => m.AddHorizontalDimension2(at2[0], at2[1], at2[2]),
-                        "vertical" => m.AddVerticalDimension2(at2[0], at2[1], at2[2]),
-                        "diameter" => m.AddDiameterDimension2(at2[0], at2[1], at2[2]),
-                        "radius" => m.AddRadialDimension2(at2[0], at2[1], at2[2]),
-                        _ => m.AddDimension2(at2[0], at2[1], at2[2])
+                        "horizontal" => m.AddHorizontalDimension2(labelAt[0], labelAt[1], labelAt[2]),
+                        "vertical" => m.AddVerticalDimension2(labelAt[0], labelAt[1], labelAt[2]),
+                        "diameter" => m.AddDiameterDimension2(labelAt[0], labelAt[1], labelAt[2]),
+                        "radius" => m.AddRadialDimension2(labelAt[0], labelAt[1], labelAt[2]),
+                        _ => m.AddDimension2(labelAt[0], labelAt[1], labelAt[2])
                     };
                     if (!(obj is IDisplayDimension dd)) { dimsNotAdded.Add(d.Source + ": SOLIDWORKS made no dimension"); continue; }
-                    made_dims++;
+                    dimsAdded++;
                     var dim = dd.GetDimension2(0);
                     bool angle = d.How == "angle";   // radians in the API, degrees in the feature
                     // SystemValue is in metres for lengths and radians for angles; 0.025 m reads
@@ -215,21 +213,21 @@ namespace OpenSketch.Sw
             // Did any point move while the relations and dimensions went in?
             var moved = new List<string>();
             foreach (var kv in pts)
-                if (anchor.TryGetValue(kv.Key, out double[] at3))
-                    try { var sp = PointAt(kv.Key, 0); if (sp != null && (Math.Abs(sp.X - at3[0]) > 1e-7 || Math.Abs(sp.Y - at3[1]) > 1e-7)) moved.Add(kv.Key); } catch { }
+                if (anchor.TryGetValue(kv.Key, out double[] anchorAt))
+                    try { var sp = PointAt(kv.Key, 0); if (sp != null && (Math.Abs(sp.X - anchorAt[0]) > 1e-7 || Math.Abs(sp.Y - anchorAt[1]) > 1e-7)) moved.Add(kv.Key); } catch { }
             // Read while the sketch is still open for editing; InsertSketch below closes it.
             int cstate = sk.GetConstrainedStatus();
             // Taken before InsertSketch; the last added feature is only the fallback when the
             // sketch is not itself a feature.
-            var feat = (object)sk as IFeature;
+            var feat = sk as IFeature;
             // Leaves sketch edit mode and commits the sketch as a feature.
-            swSketch.InsertSketch(true);
+            sm.InsertSketch(true);
             if (feat == null) feat = m.Extension.GetLastFeatureAdded();
             if (feat == null) throw new UserError("SOLIDWORKS made the sketch but did not hand it back.");
             // the name the plan asked for, when SOLIDWORKS gave it another
-            string want_name = J.Str(f, "name");
-            if (!string.IsNullOrEmpty(want_name) && want_name != feat.Name)
-                try { feat.Name = want_name; } catch { notes.Add("could not rename it to " + want_name + " (name taken?)"); }
+            string wantName = J.Str(f, "name");
+            if (!string.IsNullOrEmpty(wantName) && wantName != feat.Name)
+                try { feat.Name = wantName; } catch { notes.Add("could not rename it to " + wantName + " (name taken?)"); }
             made.Feature = feat;
             made.Name = feat.Name;
             row["name"] = feat.Name;
@@ -248,11 +246,11 @@ namespace OpenSketch.Sw
                 if (!string.IsNullOrEmpty(spec.Eq)) c.Equations.Add((id, spec.Eq));
             }
             row["sketch"] = SketchState(cstate);
-            row["relations"] = $"{bad_rels} of {made_rels}";
-            row["dimensions"] = $"{made_dims} of {plan.Dims.Count}";
+            row["relations"] = $"{relsAdded} of {relsTried}";
+            row["dimensions"] = $"{dimsAdded} of {plan.Dims.Count}";
             if (dims.Count > 0) row["dimension_names"] = dims;
             if (skipped.Count > 0) notes.Add("not drawn: " + string.Join(", ", skipped));
-            if (bad.Count > 0) row["relations_not_added"] = bad;
+            if (relsNotAdded.Count > 0) row["relations_not_added"] = relsNotAdded;
             if (dimsNotAdded.Count > 0) row["dimensions_not_added"] = dimsNotAdded;
             // Only the first 12 moved point ids are listed.
             if (moved.Count > 0) notes.Add("adding relations and dimensions moved points " + string.Join(", ", moved.Take(12)) + ": check the sketch");
@@ -260,7 +258,7 @@ namespace OpenSketch.Sw
             // Undrawn geometry outranks everything and gives "error"; moved points, failed
             // relations or dimensions, or an over-defined sketch give "warning".
             row["state"] = skipped.Count > 0 ? "error"
-                : (moved.Count > 0 || bad.Count > 0 || dimsNotAdded.Count > 0 || cstate == (int)swConstrainedStatus_e.swOverConstrained) ? "warning" : "ok";
+                : (moved.Count > 0 || relsNotAdded.Count > 0 || dimsNotAdded.Count > 0 || cstate == (int)swConstrainedStatus_e.swOverConstrained) ? "warning" : "ok";
             if (cstate == (int)swConstrainedStatus_e.swOverConstrained) row["reason"] = "over defined";
             return made;
 
@@ -310,16 +308,16 @@ namespace OpenSketch.Sw
         private static IVertex FindVertex(List<IBody2> bodies, Vec3 pMm)
         {
             IVertex best = null;
-            double bd = double.MaxValue;
+            double bestDist = double.MaxValue;
             foreach (var b in bodies)
                 foreach (IVertex v in (b.GetVertices() as object[]) ?? new object[0])
                 {
                     double d = Dist(v, pMm, out Vec3 _);
-                    if (d < bd) { bd = d; best = v; }
+                    if (d < bestDist) { bestDist = d; best = v; }
                 }
             // Raised both when no body has a vertex and when the nearest one is farther than
             // FindTolMm.
-            if (best == null || bd > FindTolMm) throw new UserError($"No model vertex at {pMm}.");
+            if (best == null || bestDist > FindTolMm) throw new UserError($"No model vertex at {pMm}.");
             return best;
         }
     }
