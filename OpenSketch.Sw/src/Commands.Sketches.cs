@@ -11,9 +11,9 @@ namespace OpenSketch.Sw
         /// <summary>The part's origin-profile feature, or null when the feature tree has none.</summary>
         private static IFeature OriginFeature(IModelDoc2 m)
         {
-            var f = m.FirstFeature() as IFeature; int g = 0;
+            var f = m.FirstFeature() as IFeature; int guard = 0;
             // The 100000-step cap ends the walk even if GetNextFeature never returns null.
-            while (f != null && g++ < 100000) { if (f.GetTypeName2() == "OriginProfileFeature") return f; f = f.GetNextFeature() as IFeature; }
+            while (f != null && guard++ < 100000) { if (f.GetTypeName2() == "OriginProfileFeature") return f; f = f.GetNextFeature() as IFeature; }
             return null;
         }
 
@@ -44,14 +44,14 @@ namespace OpenSketch.Sw
                 //   1. CornerPoints: the first corner and the normal of the first three corners.
                 //   2. rp.Transform and its inverse, each checked against the corner answer.
                 // When neither transform matches, the corners are used.
-                Vec3? cent = null, cnrm = null;
+                Vec3? cornerOrigin = null, cornerNormal = null;
                 if (rp.CornerPoints is double[] cp && cp.Length >= 9)
                 {
                     var c0 = Vec3.From(cp, 0);
                     var n = (Vec3.From(cp, 3) - c0).Cross(Vec3.From(cp, 6) - c0);
                     // Collinear or repeated corners give a near-zero cross product; then no corner
                     // answer exists and the first non-null transform is taken unchecked.
-                    if (n.Length > 1e-12) { cent = c0; cnrm = n.Unit(); }
+                    if (n.Length > 1e-12) { cornerOrigin = c0; cornerNormal = n.Unit(); }
                 }
                 var tr = rp.Transform;
                 if (tr != null)
@@ -68,15 +68,15 @@ namespace OpenSketch.Sw
                         if (t != null)
                         {
                             var o = apply(Vec3.Zero); var xb = apply(Vec3.XAxis) - o; var zb = apply(Vec3.ZAxis) - o;
-                            if (cnrm.HasValue)
+                            if (cornerNormal.HasValue)
                             {
                                 // The candidate origin must lie on the corner plane within 1e-7
                                 // before it is trusted.
-                                if (Math.Abs((o - cent.Value).Dot(cnrm.Value)) > 1e-7) continue;
+                                if (Math.Abs((o - cornerOrigin.Value).Dot(cornerNormal.Value)) > 1e-7) continue;
                                 // The z axis only has to be parallel to the corner normal within
                                 // 0.9999, so an opposite-facing axis also passes and its sign is
                                 // kept.
-                                if (Math.Abs(zb.Unit().Dot(cnrm.Value)) < 0.9999) continue;
+                                if (Math.Abs(zb.Unit().Dot(cornerNormal.Value)) < 0.9999) continue;
                             }
                             // Positions are scaled by 1000 and direction vectors are not, here and
                             // at the other frame constructors, so any new frame source must follow
@@ -85,10 +85,10 @@ namespace OpenSketch.Sw
                         }
                     }
                 }
-                if (cnrm.HasValue)
+                if (cornerNormal.HasValue)
                 {
                     Log.Write($"plane {rf.Name}: Transform did not match its corner points; using the corners");
-                    return new SketchFrame(cent.Value * 1000, SketchFrame.Perp(cnrm.Value), cnrm.Value);
+                    return new SketchFrame(cornerOrigin.Value * 1000, SketchFrame.Perp(cornerNormal.Value), cornerNormal.Value);
                 }
             }
             if (planeOrFace is IFace2 face)
@@ -107,20 +107,20 @@ namespace OpenSketch.Sw
         /// If drawing fails, the sketch is closed and its feature deleted before the error is rethrown.</summary>
         private SketchMade DrawSketch(Ctx c, Dictionary<string, object> f, Dictionary<string, object> row)
         {
-            var m = c.Doc; var shp = SketchPlan.From(f);
+            var m = c.Doc; var plan = SketchPlan.From(f);
             // With no plane given, the sketch goes on the Front Plane.
-            var pl = ResolvePlane(c, J.Obj(f, "plane") ?? J.O("ref", "Front Plane"), J.Obj(J.Obj(f, "expect"), "plane"));
+            var target = ResolvePlane(c, J.Obj(f, "plane") ?? J.O("ref", "Front Plane"), J.Obj(J.Obj(f, "expect"), "plane"));
             var sm = m.SketchManager;
             // Clearing first makes the plane the only selection when InsertSketch reads it.
             m.ClearSelection2(true);
-            if (!SelectEntity(m, pl.Entity, false, 0)) throw new UserError("Could not select the sketch plane.");
+            if (!SelectEntity(m, target.Entity, false, 0)) throw new UserError("Could not select the sketch plane.");
             sm.InsertSketch(true);
             var sk = sm.ActiveSketch ?? throw new UserError("SOLIDWORKS did not open a sketch on that plane.");
             // The active sketch may not cast to a feature; then cleanup can only exit the sketch.
-            var off = (object)sk as IFeature;
+            var sketchFeature = sk as IFeature;
             try
             {
-                return DrawInto(c, f, row, shp, pl, sk);
+                return DrawInto(c, f, row, plan, target, sk);
             }
             catch (Exception)
             {
@@ -129,7 +129,7 @@ namespace OpenSketch.Sw
                 ExitSketchIfOpen(m);
                 // A failed delete is swallowed so the drawing error, not the cleanup error, is
                 // what is rethrown.
-                if (off != null) { try { DeleteFeature(m, off.Name, false); } catch (Exception) { } }
+                if (sketchFeature != null) { try { DeleteFeature(m, sketchFeature.Name, false); } catch (Exception) { } }
                 throw;
             }
         }
