@@ -121,15 +121,15 @@ namespace OpenSketch.Sw {
             var have = J.Obj(a, "have") ?? new Dictionary<string, object>();
             var parts = new Dictionary<string, object>();
             int seq = 0;
-            void part(IModelDoc2 mm, string k) {
+            void part(IModelDoc2 model, string k) {
                 // Each distinct model is exported once, however many instances of it the assembly
                 // has.
                 if (parts.ContainsKey(k)) return;
-                int stamp = mm.GetUpdateStamp();
-                var row = J.O(new object[] { "stamp", (double)stamp, "title", Stem(mm.GetTitle()) });
+                int stamp = model.GetUpdateStamp();
+                var row = J.O(new object[] { "stamp", (double)stamp, "title", Stem(model.GetTitle()) });
                 // A part with no bodies is marked empty and never uploaded; its instances are
                 // skipped further down.
-                if (Bodies(mm).Count == 0) { row["empty"] = true; parts[k] = row; return; }
+                if (Bodies(model).Count == 0) { row["empty"] = true; parts[k] = row; return; }
                 // A part whose update stamp equals the one the client already holds sends only its
                 // row with no file, so an unchanged part is not exported again. The stamp travels
                 // as a JSON double and is compared after casting back to int.
@@ -137,7 +137,7 @@ namespace OpenSketch.Sw {
                 // File names are numbered per call (p1.step, p2.step, ...) and are unique within
                 // one reply.
                 var file = "p" + (++seq) + ".step";
-                io.Upload(file, SaveCopy(mm, ".step"));
+                io.Upload(file, SaveCopy(model, ".step"));
                 row["file"] = file; parts[k] = row;
             }
             var component = J.Str(a, "component");
@@ -161,26 +161,26 @@ namespace OpenSketch.Sw {
             foreach (IComponent2 co in asm.GetComponents(false) as object[] ?? new object[0]) {
                 // Suppressed components are left out entirely and are not resolved.
                 if (co.IsSuppressed()) continue;
-                IModelDoc2 mm = co.GetModelDoc2() as IModelDoc2;
+                IModelDoc2 model = co.GetModelDoc2() as IModelDoc2;
                 // A lightweight component has no model document; resolving it fully makes one
                 // available, and its name is reported under "resolved".
-                if (mm == null) {
+                if (model == null) {
                     co.SetSuppression2((int)swComponentSuppressionState_e.swComponentFullyResolved);
-                    mm = co.GetModelDoc2() as IModelDoc2;
+                    model = co.GetModelDoc2() as IModelDoc2;
                     resolved.Add(co.Name2);
                 }
                 // Sub-assemblies and components that still fail to resolve are skipped; only parts
                 // have geometry sent.
-                if (mm == null || Kind(mm) != "part") continue;
-                var k = Ref(mm); part(mm, k);
+                if (model == null || Kind(model) != "part") continue;
+                var k = Ref(model); part(model, k);
                 if (((Dictionary<string, object>)parts[k]).ContainsKey("empty")) continue;
                 instances.Add(J.O(new object[] { "name", co.Name2, "key", k,
                     "matrix", PoseOf(co).ToList12(), "hidden", co.IsHidden(false) ? true : (object)null }));
             }
-            var out2 = new Dictionary<string, object> { { "kind", "assembly" }, { "title", Stem(m.GetTitle()) },
+            var result = new Dictionary<string, object> { { "kind", "assembly" }, { "title", Stem(m.GetTitle()) },
                 { "components", instances }, { "parts", parts } };
-            if (resolved.Count > 0) out2["resolved"] = resolved;
-            return out2;
+            if (resolved.Count > 0) result["resolved"] = resolved;
+            return result;
         }
 
         // export: the active part or assembly as a standard exchange file
@@ -189,9 +189,9 @@ namespace OpenSketch.Sw {
             var component = J.Str(a, "component");
             if (!string.IsNullOrEmpty(component)) m = Component(m, component).GetModelDoc2() as IModelDoc2
                  ?? throw new UserError(component + " is lightweight; resolve it first.");
-            var f = J.Str(a, "format", "step").ToLowerInvariant();
+            var format = J.Str(a, "format", "step").ToLowerInvariant();
             string ext;
-            switch (f) {
+            switch (format) {
                 case "step": ext = ".step"; break;
                 case "stl": ext = ".stl"; break;
                 case "x_t": ext = ".x_t"; break;
@@ -199,11 +199,11 @@ namespace OpenSketch.Sw {
                 case "pdf": ext = ".pdf"; break;
                 case "dwg": case "dxf":
                     if (Kind(m) != "drawing") throw new UserError("DWG and DXF are made from a drawing: make one with sw_create_drawing, then export that.");
-                    ext = "." + f; break;
+                    ext = "." + format; break;
                 case "sldprt": case "sldasm": case "slddrw":
                     // Any native format request is mapped to the document's own type, so asking
                     // for sldprt on an assembly yields .sldasm, and the reported format follows.
-                    ext = Kind(m) == "assembly" ? ".sldasm" : Kind(m) == "drawing" ? ".slddrw" : ".sldprt"; f = ext.Substring(1); break;
+                    ext = Kind(m) == "assembly" ? ".sldasm" : Kind(m) == "drawing" ? ".slddrw" : ".sldprt"; format = ext.Substring(1); break;
                 default: throw new UserError("Formats: step, stl, x_t, igs, sldprt, sldasm, slddrw, pdf, dwg, dxf.");
             }
             if (Kind(m) == "drawing" && ext != ".pdf" && ext != ".dwg" && ext != ".dxf" && ext != ".slddrw")
@@ -221,7 +221,7 @@ namespace OpenSketch.Sw {
             } else bytes = SaveCopy(m, ext);
             var file = SafeName(Stem(m.GetTitle())) + ext;
             io.Upload(file, bytes);
-            return J.O(new object[] { "file", file, "title", Stem(m.GetTitle()), "format", f,
+            return J.O(new object[] { "file", file, "title", Stem(m.GetTitle()), "format", format,
                 "bytes", bytes.Length,
                 "note", ext == ".sldasm"
                     ? "An assembly file holds only references: send its parts too (export them one by one), or use Pack and Go in SOLIDWORKS."
@@ -235,7 +235,7 @@ namespace OpenSketch.Sw {
         // of bytes).
         Dictionary<string, object> Import(Dictionary<string, object> a, ICommandIO io) {
             var file = SafeName(System.IO.Path.GetFileName(J.Str(a, "filename", "model.step")));
-            var f = io.Download("file");
+            var bytes = io.Download("file");
             // SOLIDWORKS opens only a path it can read from disk; that disk
             // is this machine
             var folder = Folder(a, null);
@@ -243,7 +243,7 @@ namespace OpenSketch.Sw {
             // An existing file is never overwritten; FreePath picks another name in the same
             // folder.
             if (System.IO.File.Exists(path)) path = FreePath(folder, System.IO.Path.GetFileNameWithoutExtension(file), System.IO.Path.GetExtension(file));
-            System.IO.File.WriteAllBytes(path, f);
+            System.IO.File.WriteAllBytes(path, bytes);
             int errs = 0;
             IModelDoc2 m = null;
             // The import dialog's defaults (solid and surface bodies) via
@@ -258,14 +258,14 @@ namespace OpenSketch.Sw {
             if (m == null) throw new UserError(String.Format("SOLIDWORKS could not import {0} (error {1}).", file, errs));
             var name = SafeName(J.Str(a, "name", null) ?? System.IO.Path.GetFileNameWithoutExtension(file));
             var target = FreePath(folder, name, Kind(m) == "assembly" ? ".SLDASM" : ".SLDPRT");
-            int se = 0, sw = 0;
+            int err = 0, warn = 0;
             // A failed save still returns the opened document, referenced through Ref instead of a
             // path, together with a note.
-            var saved = m.Extension.SaveAs(target, 0, 1, null, ref se, ref sw);   // silent
+            var saved = m.Extension.SaveAs(target, (int)swSaveAsVersion_e.swSaveAsCurrentVersion, (int)swSaveAsOptions_e.swSaveAsOptions_Silent, null, ref err, ref warn);
             Activate(m); m.ShowNamedView2("", (int)swStandardViews_e.swIsometricView); m.ViewZoomtofit2();
             return J.O(new object[] { "doc", saved ? target : Ref(m), "title", m.GetTitle(),
                 "kind", Kind(m), "source", path, "saved", saved,
-                "note", saved ? null : String.Format("Imported but not saved as {0} (error {1}); call sw_save with a path.", target, se),
+                "note", saved ? null : String.Format("Imported but not saved as {0} (error {1}); call sw_save with a path.", target, err),
                 "body", Kind(m) == "part" ? Body(m) : null });
         }
 
@@ -285,8 +285,7 @@ namespace OpenSketch.Sw {
             if (Kind(m) == "drawing") m.ViewZoomtofit2();
             // Redraw before saving so the PNG shows the view just set and not the previous frame.
             m.GraphicsRedraw2();
-            var bytes = SaveCopy(m, ".png");
-            io.Upload("view.png", bytes);
+            io.Upload("view.png", SaveCopy(m, ".png"));
             return J.O(new object[] { "file", "view.png", "title", Stem(m.GetTitle()), "view", view });
         }
 
@@ -415,7 +414,7 @@ namespace OpenSketch.Sw {
                 case IEntity e: return e.Select4(append, data);
                 // Features take the mark directly, not through the selection data.
                 case IFeature f: return f.Select2(append, mark);
-                case IComponent2 c: return c.Select4(append, (SelectData)data, false);
+                case IComponent2 c: return c.Select4(append, data, false);
                 default: return false;
             }
         }
