@@ -130,10 +130,10 @@ namespace OpenSketch.Sw {
                 }
                 // InsertFeatureShell returns nothing to test, so the last feature is read before
                 // and after the call.
-                var before = (IFeature)c.Doc.Extension.GetLastFeatureAdded();
+                var before = c.Doc.Extension.GetLastFeatureAdded();
                 c.Doc.InsertFeatureShell(th * 0.001, outward);
                 c.Doc.ClearSelection2(true);
-                var made = (IFeature)c.Doc.Extension.GetLastFeatureAdded();
+                var made = c.Doc.Extension.GetLastFeatureAdded();
                 // If the name has not changed, no shell was added and the try yields null.
                 return made != null && made.Name != before?.Name ? made : null;
             }, null, outward ? 1 : -1);
@@ -155,7 +155,7 @@ namespace OpenSketch.Sw {
             var notes = new List<string>();
             var items = Picks(c, f, true, notes);
             int calls = 0;
-            bool flip0 = J.Bool(f, "reverse", false);
+            bool reverse = J.Bool(f, "reverse", false);
 
             // A second, flipped try is made only when the spec's expect block holds "dv".
             Variants(c, f, row, "draft", J.Has(J.Obj(f, "expect"), "dv") ? 2 : 1, t => {
@@ -165,7 +165,7 @@ namespace OpenSketch.Sw {
                 }
                 // == binds tighter than ^, so this is (t == 1) xor reverse: the second try inverts
                 // whatever reverse asked for.
-                bool flip = t == 1 ^ flip0;
+                bool flip = t == 1 ^ reverse;
                 var made = (IFeature)c.Doc.FeatureManager.InsertMoldFolder3(neutral, false,
                     (int)swDraftSplitDirection_e.swDraftSplitNeutralPlane, Units.Rad(ang), flip, 0, 0, 0, 0, 0, 1);
                 c.Doc.ClearSelection2(true);
@@ -238,7 +238,7 @@ namespace OpenSketch.Sw {
         private ISelectData CreateSel(IModelDoc2 m, int mark) {
             var sd = ((ISelectionMgr)m.SelectionManager).CreateSelectData();
             sd.Mark = mark;
-            return (ISelectData)sd;
+            return sd;
         }
 
         // Reference axes, made from two standard planes with InsertAxis2 and
@@ -260,7 +260,7 @@ namespace OpenSketch.Sw {
             StdPlane(m, b).Select2(true, 0);
             // Both planes must be selected, the second appended, before InsertAxis2 runs.
             if (!m.InsertAxis2(true)) { throw new UserError("SOLIDWORKS did not make a reference axis along " + xyz + "."); }
-            var f = (IFeature)(m.Extension.GetLastFeatureAdded() ?? throw new UserError("No axis made."));
+            IFeature f = m.Extension.GetLastFeatureAdded() ?? throw new UserError("No axis made.");
             m.ClearSelection2(true);
             // A failed rename is ignored, so the axis keeps its own name. Journal and cache use
             // f.Name as it stands.
@@ -317,13 +317,13 @@ namespace OpenSketch.Sw {
             var m = c.Doc;
             var seeds = Seeds(c, f);
             if (seeds.Count == 0) { throw new UserError("features is empty: name the features to pattern."); }
-            var d1 = Direction(c, f.TryGetValue("direction", out var dv) && dv != null ? dv : "X", out var dir1);
+            var d1 = Direction(c, f.TryGetValue("direction", out var dirSpec) && dirSpec != null ? dirSpec : "X", out var dir1);
             int n1 = J.Int(f, "count", 2);
             double s1 = J.Num(f, "spacing", 10);
             if (n1 < 1 || s1 <= 0) { throw new UserError("count must be at least 1 and spacing more than 0."); }
             object d2 = null; int n2 = 1; double s2 = 0;
-            if (f.TryGetValue("direction2", out var dv2) && dv2 != null) {
-                d2 = Direction(c, dv2, out _);
+            if (f.TryGetValue("direction2", out var dir2Spec) && dir2Spec != null) {
+                d2 = Direction(c, dir2Spec, out _);
                 n2 = J.Int(f, "count2", 1);
                 s2 = J.Num(f, "spacing2", 10);
             }
@@ -350,8 +350,8 @@ namespace OpenSketch.Sw {
                 // Records which flip the accepted try used.
                 if (made != null) { row["sw"] = J.O("FlipDir1", flip); }
                 return made;
-            }, f2 => {
-                var span = Span(f2, center, want);
+            }, feat => {
+                var span = Span(feat, center, want);
                 // The check passes when the spread along want reaches half the expected run. With
                 // count 4 and spacing 10 the run is 30, so 15 or more passes. A count of 1 or a
                 // null span is never flagged.
@@ -446,37 +446,37 @@ namespace OpenSketch.Sw {
             var parts = new List<string>();
             string firstSketch = null;
             Dictionary<string, object> circle(string sid, double dia, Dictionary<string, object> on) {
-                var e = new List<object>();
-                e.Add(J.O("id", "c", "type", "point", "x", x, "y", y));
-                e.Add(J.O("id", "h", "type", "circle", "center", "c", "r", dia / 2));
-                var q = new List<object>();
-                q.Add(J.O("id", "dd", "type", "diameter", "refs", J.L("h"), "value", dia));
-                q.Add(J.O("id", "dx", "type", "distance", "refs", J.L("c", "origin"), "orient", "horizontal", "value", Math.Abs(x)));
-                q.Add(J.O("id", "dy", "type", "distance", "refs", J.L("c", "origin"), "orient", "vertical", "value", Math.Abs(y)));
+                var entities = new List<object>();
+                entities.Add(J.O("id", "c", "type", "point", "x", x, "y", y));
+                entities.Add(J.O("id", "h", "type", "circle", "center", "c", "r", dia / 2));
+                var constraints = new List<object>();
+                constraints.Add(J.O("id", "dd", "type", "diameter", "refs", J.L("h"), "value", dia));
+                constraints.Add(J.O("id", "dx", "type", "distance", "refs", J.L("c", "origin"), "orient", "horizontal", "value", Math.Abs(x)));
+                constraints.Add(J.O("id", "dy", "type", "distance", "refs", J.L("c", "origin"), "orient", "vertical", "value", Math.Abs(y)));
                 // A coordinate of zero gets no dimension.
-                if (Math.Abs(x) < 1e-9) { q.RemoveAll(ci => J.Str((Dictionary<string, object>)ci, "id") == "dx"); }
-                if (Math.Abs(y) < 1e-9) { q.RemoveAll(cs => J.Str((Dictionary<string, object>)cs, "id") == "dy"); }
-                return J.O("id", sid, "type", "sketch", "plane", on, "entities", e, "constraints", q);
+                if (Math.Abs(x) < 1e-9) { constraints.RemoveAll(con => J.Str((Dictionary<string, object>)con, "id") == "dx"); }
+                if (Math.Abs(y) < 1e-9) { constraints.RemoveAll(con => J.Str((Dictionary<string, object>)con, "id") == "dy"); }
+                return J.O("id", sid, "type", "sketch", "plane", on, "entities", entities, "constraints", constraints);
             }
             void sketchFor(string sid, double dia) {
                 // The first sketch sits on the given plane; later ones reference the first sketch,
                 // so both circles share a plane and centre.
                 var spec = circle(sid, dia, firstSketch == null ? plane : J.O("ref", firstSketch));
                 if (firstSketch == null) { firstSketch = sid; }
-                var n0 = new Dictionary<string, object>();
-                var made = DrawSketch(c, spec, n0);
+                var sketchRow = new Dictionary<string, object>();
+                var made = DrawSketch(c, spec, sketchRow);
                 c.Sketches[sid] = made;
                 c.Journal?.Feature(c.Doc, made.Name);
-                if (n0.TryGetValue("notes", out var nn) && nn is List<string> nl) {
+                if (sketchRow.TryGetValue("notes", out var nn) && nn is List<string> nl) {
                     foreach (var s in nl) { Note(row, s); }
                 }
             }
             void cutFrom(string sid, double dia, string end, double dep, double draft) {
                 var sp = J.O("sketch", sid, "op", "cut", "end", end, "depth", dep,
                     "reverse", reverse, "draft", draft);
-                var first = new Dictionary<string, object>();
-                Extrude(c, sp, first);
-                var feat = Feature(c.Doc, J.Str(first, "name"));
+                var cutRow = new Dictionary<string, object>();
+                Extrude(c, sp, cutRow);
+                var feat = Feature(c.Doc, J.Str(cutRow, "name"));
                 // The first cut is HoleN and later ones HoleN-2 and up, the names Seeds looks for.
                 // A failed rename is ignored and the actual name is recorded.
                 try { feat.Name = $"Hole{n}" + (parts.Count == 0 ? "" : "-" + (parts.Count + 1)); }
@@ -493,26 +493,26 @@ namespace OpenSketch.Sw {
 
                 case "counterbore": {
                     double bore = J.Num(f, "bore_diameter", 0.0);
-                    double borD = J.Num(f, "bore_depth", 0.0);
+                    double boreDepth = J.Num(f, "bore_depth", 0.0);
                     // The bore must be strictly wider than the hole and have positive depth.
-                    if (bore <= d || borD <= 0) { throw new UserError("The counterbore needs bore_diameter > diameter and bore_depth > 0."); }
+                    if (bore <= d || boreDepth <= 0) { throw new UserError("The counterbore needs bore_diameter > diameter and bore_depth > 0."); }
                     sketchFor($"__hole{n}a", bore);
                     sketchFor($"__hole{n}b", d);
-                    cutFrom($"__hole{n}a", bore, "blind", borD, 0);
+                    cutFrom($"__hole{n}a", bore, "blind", boreDepth, 0);
                     cutFrom($"__hole{n}b", d, through ? "through_all" : "blind", depth, 0);
                     break;
                 }
                 case "countersink": {
-                    double tip = J.Num(f, "sink_diameter", 0.0);
-                    double incluedAngle = J.Num(f, "sink_angle", 90.0);
-                    if (tip <= d || incluedAngle <= 0 || incluedAngle >= 180) { throw new UserError("The countersink needs sink_diameter > diameter and 0 < sink_angle < 180."); }
+                    double sinkDiameter = J.Num(f, "sink_diameter", 0.0);
+                    double includedAngle = J.Num(f, "sink_angle", 90.0);
+                    if (sinkDiameter <= d || includedAngle <= 0 || includedAngle >= 180) { throw new UserError("The countersink needs sink_diameter > diameter and 0 < sink_angle < 180."); }
                     // Cone depth is the radial step over the tangent of the half angle. For
                     // example, sink 10, diameter 6 and 90 degrees give 2 / tan 45 = 2.
-                    double cone = (tip - d) / 2 / Math.Tan(Units.Rad(incluedAngle / 2));
-                    sketchFor($"__hole{n}a", tip);
+                    double cone = (sinkDiameter - d) / 2 / Math.Tan(Units.Rad(includedAngle / 2));
+                    sketchFor($"__hole{n}a", sinkDiameter);
                     sketchFor($"__hole{n}b", d);
                     // The cone is cut as a blind extrude tapered by the half angle.
-                    cutFrom($"__hole{n}a", tip, "blind", cone, incluedAngle / 2);
+                    cutFrom($"__hole{n}a", sinkDiameter, "blind", cone, includedAngle / 2);
                     cutFrom($"__hole{n}b", d, through ? "through_all" : "blind", depth, 0);
                     break;
                 }
