@@ -5,7 +5,7 @@ using SolidWorks.Interop.sldworks;
 
 namespace OpenSketch.Sw
 {
-    // Everything that can happen in SolidWorks.  Called through on the SolidWorks thread.   2026-08
+    // Everything that can happen in SolidWorks.  Called through on the SolidWorks thread.
     public sealed partial class Commands
     {
         // The open sketch's points by plan id: every drawing of one id, asked again at each use.

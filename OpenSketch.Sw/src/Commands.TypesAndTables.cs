@@ -180,9 +180,9 @@ namespace OpenSketch.Sw {
         private sealed class PlaneTarget
         {
             /// <summary>
-            /// Which of the three kinds is held decides how the plane is selected.
+            /// Which kind is held decides how the plane is selected.
             /// </summary>
-            public object Entity;              // IFace2, IPlanarRefSurface, or a string origin name
+            public object Entity;              // IFace2, or the IFeature of a plane
             public Core.SketchFrame Os;
             public string Note;
         }
@@ -202,8 +202,7 @@ namespace OpenSketch.Sw {
                 // scale by 0.001 first; 25 mm along u becomes 0.025 before the transform.
                 Core.Vec3 m = Os.ToModel(u, v) * 0.001;
                 IMathPoint p = (IMathPoint)Math.CreatePoint(m.Arr());
-                double[] d = (double[])((IMathPoint)p.MultiplyTransform(ModelToSketch)).ArrayData;
-                return d;
+                return (double[])((IMathPoint)p.MultiplyTransform(ModelToSketch)).ArrayData;
             }
 
             /// <summary>Model point, mm, of a sketch-space point given in metres.</summary>

@@ -8,7 +8,7 @@ using SolidWorks.Interop.sldworks;
 namespace OpenSketch.Sw
 {
     // The window the customer sees.  Same form whether SOLIDWORKS started it or you clicked
-    // OpenSketch > Connect.  Connect / Disconnect / status / activity.   2026-08
+    // OpenSketch > Connect.  Connect / Disconnect / status / activity.
     public sealed class ConnectForm : Form
     {
         readonly Host host;

@@ -10,7 +10,7 @@ using static OpenSketch.Sw.Core.J;
 
 namespace OpenSketch.Sw
 {
-    // 2026-08-23: one SOLIDWORKS link per process; state shared across the add-in, window and both entry points.
+    // One SOLIDWORKS link per process; state shared across the add-in, window and both entry points.
     public sealed class Host
     {
         public readonly ISldWorks App;
@@ -37,7 +37,7 @@ namespace OpenSketch.Sw
             catch { return null; }
         }
 
-        // Created on the SOLIDWORKS thread; calls from the link thread are marshalled through it.   2026-08
+        // Created on the SOLIDWORKS thread; calls from the link thread are marshalled through it.
         readonly Control marshal;
         readonly Commands commands;
 
@@ -76,7 +76,7 @@ namespace OpenSketch.Sw
         }
 
 
-        // Link thread can't call SOLIDWORKS directly — marshal onto its message-loop thread (the ISwAddin one).   2026-08
+        // Link thread can't call SOLIDWORKS directly — marshal onto its message-loop thread (the ISwAddin one).
         public void Connect()
         {
             // Any earlier link is cancelled first, so Connect also serves as reconnect.

@@ -6,7 +6,7 @@ using SolidWorks.Interop.swconst;
 
 namespace OpenSketch.Sw
 {
-    // What the plugin calls on SOLIDWORKS.  Starts the same link the add-in uses.   2026-08
+    // What the plugin calls on SOLIDWORKS.  Starts the same link the add-in uses.
     [ComVisible(true)]
     [Guid("ed25919a-7e4a-4a08-a2db-4c69ae22b1ea")]
     [ProgId("OpenSketch.Sw.Launcher")]

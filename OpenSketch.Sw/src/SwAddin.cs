@@ -8,7 +8,7 @@ using SolidWorks.Interop.swpublished;
 namespace OpenSketch.Sw
 {
     // The add-in.  Loads when SOLIDWORKS starts and lives as long as SOLIDWORKS does.
-    // Adds an OpenSketch menu with Connect, Disconnect and the OpenSketch window.   2026-08
+    // Adds an OpenSketch menu with Connect, Disconnect and the OpenSketch window.
     [ComVisible(true)]
     [Guid("275256ff-b73a-4e4f-9ea8-842b6626d471")]
     [ProgId("OpenSketch.Sw.SwAddin")]
