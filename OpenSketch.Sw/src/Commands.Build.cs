@@ -31,10 +31,9 @@ namespace OpenSketch.Sw
             // Sketch coordinates come in as millimetres and are scaled to metres before the
             // transform, e.g. u=10 becomes 0.01.
             Core.Vec3 OnSketch(double u, double v) => FromSketch(u * 0.001, v * 0.001, 0);
-            // The second frame axis is taken from sketch z, so the frame's normal comes from the
-            // SketchFrame built on these two directions, not from the sketch's own z axis.
-            Core.Vec3 o = FromSketch(0, 0, 0), xa = FromSketch(1, 0, 0), ya = FromSketch(0, 0, 1);
-            var frame = new Core.SketchFrame(o, xa - o, ya - o);
+            // The frame's normal is the sketch's own z axis; SketchFrame derives Y from it and X.
+            Core.Vec3 o = FromSketch(0, 0, 0), xa = FromSketch(1, 0, 0), za = FromSketch(0, 0, 1);
+            var frame = new Core.SketchFrame(o, xa - o, za - o);
             var made = new SketchMade { Name = feat.Name, Feature = feat };
             made.Os = frame;
             made.SwNormal = frame.N;
@@ -56,7 +55,7 @@ namespace OpenSketch.Sw
             {
                 int std = Core.SketchFrame.StdIndex(p);
                 if (std > 0) return new PlaneTarget { Entity = StdPlane(c.Doc, std), Os = Core.SketchFrame.Std(std) };
-                if (c.Planes.TryGetValue(p, out var made)) return new PlaneTarget { Entity = made.Item1, Os = made.Item2 };
+                if (c.Planes.TryGetValue(p, out var made)) return new PlaneTarget { Entity = made.feature, Os = made.os };
                 if (c.Sketches.TryGetValue(p, out var sk))
                 {
                     if (sk.PlaneEntity is IFace2)
@@ -114,16 +113,16 @@ namespace OpenSketch.Sw
 
             for (int std = 1; std <= 3; std++)
             {
-                var f = Core.SketchFrame.Std(std);
+                var stdFrame = Core.SketchFrame.Std(std);
                 // Accepts either sign of a standard normal; a sign mismatch is absorbed by the
                 // signed distance below.
-                if (Math.Abs(Math.Abs(f.N.Dot(n)) - 1) > 1e-9) continue;
+                if (Math.Abs(Math.Abs(stdFrame.N.Dot(n)) - 1) > 1e-9) continue;
                 // Signed distance of the origin along the standard normal, e.g. origin (0,0,25)
                 // against a normal of (0,0,1) gives 25.
-                double dist = orig.Dot(f.N);
+                double dist = orig.Dot(stdFrame.N);
                 IFeature basePlane = StdPlane(c.Doc, std);
                 if (Math.Abs(dist) < 1e-9) return new PlaneTarget { Entity = basePlane, Os = new Core.SketchFrame(orig, xdir, n) };
-                IFeature off = OffsetPlane(c, basePlane, f, dist);
+                IFeature off = OffsetPlane(c, basePlane, stdFrame, dist);
                 return new PlaneTarget { Entity = off, Os = new Core.SketchFrame(orig, xdir, n) };
             }
             // Reached only when the normal is not parallel to any of the three standard planes.
@@ -203,11 +202,11 @@ namespace OpenSketch.Sw
             }
         }
 
-        static (double a, double b)? Span(IFeature feat, Core.Vec3 from, Core.Vec3 dir)
+        static (double lo, double hi)? Span(IFeature feat, Core.Vec3 from, Core.Vec3 dir)
         {
-            // Both ends start out inverted, so a feature with no usable face boxes leaves a
-            // greater than b and returns null.
-            double a = double.MaxValue, b = double.MinValue;
+            // Both ends start out inverted, so a feature with no usable face boxes leaves lo
+            // greater than hi and returns null.
+            double lo = double.MaxValue, hi = double.MinValue;
             foreach (object o in feat.GetFaces() as object[] ?? new object[0])
             {
                 IFace2 f = o as IFace2;
@@ -221,12 +220,12 @@ namespace OpenSketch.Sw
                     var p = new Core.Vec3((i & 1) == 0 ? box[0] : box[3], (i & 2) == 0 ? box[1] : box[4],
                         (i & 4) == 0 ? box[2] : box[5]) * 1000 - from;
                     double s = p.Dot(dir);
-                    a = Math.Min(a, s);
-                    b = Math.Max(b, s);
+                    lo = Math.Min(lo, s);
+                    hi = Math.Max(hi, s);
                 }
             }
             // A null span means no face box could be read.
-            return a > b ? ((double, double)?)null : (a, b);
+            return lo > hi ? ((double, double)?)null : (lo, hi);
         }
 
         void Extrude(Ctx c, Dictionary<string, object> f, Dictionary<string, object> row)
@@ -238,9 +237,9 @@ namespace OpenSketch.Sw
             double depth = Core.J.Num(f, "depth", 10);
             // The asked-for direction is the sketch frame normal, negated when reverse is set.
             Core.Vec3 dir = sk.Os.N * (Core.J.Bool(f, "reverse", false) ? -1 : 1);
-            var two = Core.J.Obj(f, "dir2");
+            var dir2Spec = Core.J.Obj(f, "dir2");
             bool mid = end == "midplane";
-            bool twoSided = two != null && !mid;
+            bool twoSided = dir2Spec != null && !mid;
             double draft = Core.J.Num(f, "draft", 0), draftIn = Core.J.Bool(f, "draft_outward", false) ? 0 : 1;
             bool merge = Core.J.Bool(f, "merge", true);
             bool flipSide = cut && Core.J.Bool(f, "flip_side", false);
@@ -251,12 +250,12 @@ namespace OpenSketch.Sw
             // bosses treat the flag oppositely, hence the XOR with cut.
             bool along = dir.Dot(sk.SwNormal) > 0;
             bool dirFirst = cut ? along : !along;
-            int t1 = EndCond(end), t2 = twoSided ? EndCond(Core.J.Str(two, "end", "blind")) : 0;
+            int t1 = EndCond(end), t2 = twoSided ? EndCond(Core.J.Str(dir2Spec, "end", "blind")) : 0;
             // When only one side is used, d2 is a placeholder of 0.01 m that is passed but not
             // read.
-            double d1 = depth * 0.001, d2 = twoSided ? Core.J.Num(two, "depth", 10) * 0.001 : 0.01;
+            double d1 = depth * 0.001, d2 = twoSided ? Core.J.Num(dir2Spec, "depth", 10) * 0.001 : 0.01;
             double ang = Core.Units.Rad(draft);
-            double depth2 = twoSided ? Core.J.Num(two, "depth", 10) : 0;
+            double depth2 = twoSided ? Core.J.Num(dir2Spec, "depth", 10) : 0;
             // Midplane is symmetric, so only one try is made; otherwise the second try flips the
             // direction.
             Variants(c, f, row, cut ? "cut" : "boss", mid ? 1 : 2, t =>
@@ -282,7 +281,7 @@ namespace OpenSketch.Sw
                 if (mid || flipSide) return null;
                 var sp = Span(feat, sk.Os.O, dir);
                 if (sp == null) return cut ? "cut nothing" : "made no faces";
-                double lo = sp.Value.a, hi = sp.Value.b;
+                double lo = sp.Value.lo, hi = sp.Value.hi;
                 // The tolerance is 0.2% of the depth with a 0.02 mm floor, e.g. a depth of 50
                 // gives 0.1 mm.
                 double tol = Math.Max(0.02, 0.002 * Math.Max(depth, 1));
@@ -306,8 +305,8 @@ namespace OpenSketch.Sw
             // Volume is taken before each try so that every feature's volume change is measured
             // against the same base.
             double before = Volume(m, out _);
-            var ex = Core.J.Obj(f, "expect");
-            bool byCheck = ex != null && (Core.J.Has(ex, "dv") || Core.J.Has(ex, "bbox"));
+            var expect = Core.J.Obj(f, "expect");
+            bool byCheck = expect != null && (Core.J.Has(expect, "dv") || Core.J.Has(expect, "bbox"));
             var mismatches = new double[count];
             string why = "";
             for (int t = 0; t < count; t++)
@@ -316,7 +315,7 @@ namespace OpenSketch.Sw
                 IFeature made;
                 try { made = make(t); }
                 catch (Core.UserError) { throw; }
-                catch (Exception ex2) { why += string.Format(" way {0}: {1};", t + 1, ex2.Message); continue; }
+                catch (Exception ex) { why += string.Format(" way {0}: {1};", t + 1, ex.Message); continue; }
                 if (made == null) { why += string.Format(" way {0}: SOLIDWORKS made nothing;", t + 1); continue; }
                 int code = made.GetErrorCode2(out bool warningOnly);
                 string verdict = code != 0 && !warningOnly ? ErrorText(code) : null;
@@ -324,15 +323,15 @@ namespace OpenSketch.Sw
                 // A boss must add volume and a cut must remove it, unless the prediction itself is
                 // a zero change; sign 0 (a boss that is not merged) skips this check.
                 if (verdict == null && sign != 0 && (after - before) * sign <= 1e-6 &&
-                    !(byCheck && Core.J.Has(ex, "dv") && Math.Abs(Core.J.Num(ex, "dv", 0)) < 1e-6))
+                    !(byCheck && Core.J.Has(expect, "dv") && Math.Abs(Core.J.Num(expect, "dv", 0)) < 1e-6))
                     verdict = sign > 0 ? "added no material" : "removed no material";
                 if (verdict == null && byCheck)
                 {
-                    mismatches[t] = Mismatch(m, ex, after - before, after);
+                    mismatches[t] = Mismatch(m, expect, after - before, after);
                     // A mismatch ratio above 1 means the result is outside the tolerance.
                     if (mismatches[t] > 1)
                         verdict = string.Format("does not match the prediction (volume change {0:0.###} mm3, predicted {1:0.###})",
-                            after - before, Core.J.Num(ex, "dv", 0));
+                            after - before, Core.J.Num(expect, "dv", 0));
                 }
                 else if (verdict == null) verdict = looks != null ? looks(made) : null;
                 if (verdict == null)
@@ -368,18 +367,18 @@ namespace OpenSketch.Sw
             throw new Core.UserError("SOLIDWORKS could not make the " + what + " as meant:" + why);
         }
 
-        double Mismatch(IModelDoc2 m, Dictionary<string, object> ex, double dv, double total)
+        double Mismatch(IModelDoc2 m, Dictionary<string, object> expect, double dv, double total)
         {
             double r = 0;
-            if (Core.J.Has(ex, "dv"))
+            if (Core.J.Has(expect, "dv"))
             {
-                double want = Core.J.Num(ex, "dv", 0);
+                double want = Core.J.Num(expect, "dv", 0);
                 // The volume tolerance grows with the total volume and the predicted change, and
                 // the result is scaled so that 1 is the limit.
                 double tol = FindTolMm + 2e-5 * Math.Abs(total) + 0.02 * Math.Abs(want);
                 r = Math.Max(r, Math.Abs(dv - want) / tol);
             }
-            var box = Core.J.Arr(ex, "bbox");
+            var box = Core.J.Arr(expect, "bbox");
             if (box != null && box.Count == 2)
             {
                 var lo = Core.J.V3(box[0]); var hi = Core.J.V3(box[1]);
@@ -388,11 +387,11 @@ namespace OpenSketch.Sw
                     var bounds = Box(Bodies(m));
                     if (bounds != null)
                     {
-                        var mn2 = Core.J.V3(bounds["min"]); var mx2 = Core.J.V3(bounds["max"]);
+                        var gotMin = Core.J.V3(bounds["min"]); var gotMax = Core.J.V3(bounds["max"]);
                         double tol = 0.02 + 1e-4 * (hi.Value - lo.Value).Length;
                         // The miss is the worse of the two corner distances between the actual and
                         // predicted bounds.
-                        double miss = Math.Max((mn2.Value - lo.Value).Length, (mx2.Value - hi.Value).Length);
+                        double miss = Math.Max((gotMin.Value - lo.Value).Length, (gotMax.Value - hi.Value).Length);
                         r = Math.Max(r, miss / tol);
                     }
                 }
@@ -427,13 +426,13 @@ namespace OpenSketch.Sw
             // The negated comparisons also reject NaN.
             if (!(ang > 0) || !(ang <= 360)) throw new Core.UserError("angle must be more than 0 and at most 360 degrees.");
             bool mid = Core.J.Str(f, "end") == "midplane";
-            var ex = Core.J.Obj(f, "expect");
-            bool pickDir = Core.J.Bool(f, "reverse", false);
+            var expect = Core.J.Obj(f, "expect");
+            bool reverse = Core.J.Bool(f, "reverse", false);
             // A full turn or a midplane revolve has no direction to choose, so only one try is
             // made.
             Variants(c, f, row, "revolve", (ang < 360 && !mid) ? 2 : 1, t =>
             {
-                bool rev = pickDir ^ (t == 1);
+                bool rev = reverse ^ (t == 1);
                 m.ClearSelection2(true);
                 if (!SelectEntity(m, sk.Feature, false, 0)) throw new Core.UserError("Could not select " + sk.Name + ".");
                 if (!SelectEntity(m, axis, true, AxisMark)) throw new Core.UserError("Could not select the axis line in " + sk.Name + ".");
@@ -445,13 +444,13 @@ namespace OpenSketch.Sw
                 return made;
             }, feat =>
             {
-                var arr = Core.J.Arr(ex, "tool_bbox");
+                var arr = Core.J.Arr(expect, "tool_bbox");
                 if (arr == null || arr.Count != 2) return null;
-                var lo2 = Core.J.V3(arr[0]); var hi2 = Core.J.V3(arr[1]);
-                if (lo2 == null || hi2 == null) return null;
+                var lo = Core.J.V3(arr[0]); var hi = Core.J.V3(arr[1]);
+                if (lo == null || hi == null) return null;
                 // Every face must lie within the predicted tool box, with a slack of 1% of its
                 // diagonal added to FindTolMm.
-                if (!FacesInside(feat, lo2.Value, hi2.Value, FindTolMm + 0.01 * (hi2.Value - lo2.Value).Length))
+                if (!FacesInside(feat, lo.Value, hi.Value, FindTolMm + 0.01 * (hi.Value - lo.Value).Length))
                     return "swept the other way round";
                 return null;
             }, cut ? -1 : (Core.J.Bool(f, "merge", true) ? 1 : 0));
