@@ -51,7 +51,7 @@ namespace OpenSketch.Sw.App
                 // unchanged.
                 if (Attach.Run(false)) state.Text = "Connected from outside SOLIDWORKS. Keep this program open while Claude works.";
             });
-            Refresh2();
+            ShowState();
         }
 
         /// <summary>
@@ -61,9 +61,9 @@ namespace OpenSketch.Sw.App
         private void Do(Action a)
         {
             try { a(); } catch (Exception exception) { MessageBox.Show(exception.Message, "OpenSketch for SOLIDWORKS", MessageBoxButtons.OK, MessageBoxIcon.Error); }
-            Refresh2();
+            ShowState();
         }
-        private void Refresh2()
+        private void ShowState()
         {
             // Only overwrites the status when it is empty or one of its own install messages, so
             // messages such as "Copied." stay visible until replaced.

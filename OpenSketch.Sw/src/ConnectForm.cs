@@ -35,15 +35,15 @@ namespace OpenSketch.Sw
             ClientSize = new Size(520, 430);
             BackColor = Color.White;
 
-            Label h = new Label { Text = "Claude builds in this SOLIDWORKS", Font = new Font("Segoe UI Semibold", 12.0f),
+            Label title = new Label { Text = "Claude builds in this SOLIDWORKS", Font = new Font("Segoe UI Semibold", 12.0f),
                                   AutoSize = true, Location = new Point(16, 14) };
 
             dot.SetBounds(18, 50, 10, 10);
             status.SetBounds(34, 45, 470, 34);
 
-            Label l2 = new Label { Text = "OpenSketch address", AutoSize = true, Location = new Point(16, 88) };
+            Label serverLabel = new Label { Text = "OpenSketch address", AutoSize = true, Location = new Point(16, 88) };
             server.SetBounds(16, 106, 488, 24);
-            Label l3 = new Label { Text = "SOLIDWORKS key (from the OpenSketch home page)", AutoSize = true, Location = new Point(16, 138) };
+            Label keyLabel = new Label { Text = "SOLIDWORKS key (from the OpenSketch home page)", AutoSize = true, Location = new Point(16, 138) };
             key.SetBounds(16, 156, 400, 24);
             key.UseSystemPasswordChar = true;
             Button paste = new Button { Text = "Paste", Bounds = new Rectangle(424, 155, 80, 26) };
@@ -65,13 +65,13 @@ namespace OpenSketch.Sw
             Button folder = new Button { Text = "Log folder", Bounds = new Rectangle(410, 218, 94, 30) };
             folder.Click += (s, e) => { try { System.Diagnostics.Process.Start("explorer.exe", Log.Folder); } catch { } };
 
-            Label l4 = new Label { Text = "Activity", AutoSize = true, Location = new Point(16, 258) };
+            Label activityLabel = new Label { Text = "Activity", AutoSize = true, Location = new Point(16, 258) };
             activity.SetBounds(16, 276, 488, 138);
             activity.Font = new Font("Consolas", 8.25f);
             activity.HorizontalScrollbar = true;
 
-            Controls.AddRange(new Control[] { h, dot, status, l2, server, l3, key, paste,
-                                              auto, connect, disconnect, copy, folder, l4, activity });
+            Controls.AddRange(new Control[] { title, dot, status, serverLabel, server, keyLabel, key, paste,
+                                              auto, connect, disconnect, copy, folder, activityLabel, activity });
 
             server.Text = Settings.Server;
             key.Text = Settings.Key;
@@ -86,7 +86,7 @@ namespace OpenSketch.Sw
             Log.Line += OnLine;
             host.StateChanged += OnState;
             FormClosed += (s, e) => { Log.Line -= OnLine; host.StateChanged -= OnState; };
-            Refresh2();
+            ShowState();
         }
 
         void DoConnect()
@@ -123,10 +123,10 @@ namespace OpenSketch.Sw
             if (IsDisposed) return;
             // StateChanged can fire from the link thread, so the refresh is posted to the form's
             // thread.
-            try { BeginInvoke((MethodInvoker)Refresh2); } catch { }
+            try { BeginInvoke((MethodInvoker)ShowState); } catch { }
         }
 
-        void Refresh2()
+        void ShowState()
         {
             status.Text = host.State;
             dot.BackColor = host.Connected ? Color.FromArgb(0x22, 0xa0, 0x5a) : Color.FromArgb(0xc8, 0xc8, 0xc8);

@@ -49,7 +49,7 @@ namespace OpenSketch.Sw
             // thread, so InvokeRequired and Invoke work later from the link thread.
             marshal = new Control();
             marshal.CreateControl();
-            IntPtr x = marshal.Handle;
+            _ = marshal.Handle;
             commands = new Commands(app);
         }
 

@@ -155,11 +155,11 @@ namespace OpenSketch.Sw.Core
                     var text = r.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                     if (r.StatusCode == HttpStatusCode.Conflict)
                     {
-                        var ok = SafeParse(text);
+                        var reply = SafeParse(text);
                         // The server forgot us (it restarted or we were away too long): say hello again rather
                         // than quitting, so a server restart does not strand the add-in.
-                        if (J.Str(ok, "reason") == "restarted") { log("server restarted; saying hello again"); return null; }
-                        return J.Str(ok, "error") ?? "The server ended this connection.";
+                        if (J.Str(reply, "reason") == "restarted") { log("server restarted; saying hello again"); return null; }
+                        return J.Str(reply, "error") ?? "The server ended this connection.";
                     }
                     if (r.StatusCode == HttpStatusCode.Unauthorized)
                         return J.Str(SafeParse(text), "detail") ?? "The server no longer accepts this key (a new key was made). Paste the new key.";

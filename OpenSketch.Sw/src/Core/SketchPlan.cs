@@ -77,25 +77,25 @@ namespace OpenSketch.Sw.Core
             var cons = List("constraints");
             for (int i = 0; i < cons.Count; i++)
             {
-                var q = cons[i];
-                string type = J.Str(q, "type") ?? "", src = J.Str(q, "id") ?? type + " " + (i + 1);
-                var refs = J.Strs(q, "refs");
+                var con = cons[i];
+                string type = J.Str(con, "type") ?? "", src = J.Str(con, "id") ?? type + " " + (i + 1);
+                var refs = J.Strs(con, "refs");
                 var unknown = refs.Where(r => r != "origin" && !p.Pts.ContainsKey(r) && !segs.ContainsKey(r)).ToList();
                 if (unknown.Count > 0) { p.Notes.Add($"{src}: the sketch has no {string.Join(", ", unknown)}; the {type} was left out"); continue; }
                 if (type == "distance" || type == "diameter" || type == "radius" || type == "angle")
                 {
-                    string orient = J.Str(q, "orient");
+                    string orient = J.Str(con, "orient");
                     string how = type != "distance" ? type : orient == "horizontal" || orient == "vertical" ? orient : "distance";
-                    bool driven = J.Bool(q, "driven", false);
-                    if (!J.Has(q, "value") && !driven) { p.Notes.Add($"{src}: a {type} needs a value; left out"); continue; }
+                    bool driven = J.Bool(con, "driven", false);
+                    if (!J.Has(con, "value") && !driven) { p.Notes.Add($"{src}: a {type} needs a value; left out"); continue; }
                     if (refs.Count == 0) { p.Notes.Add($"{src}: a {type} needs refs; left out"); continue; }
                     var at = refs.Select(r => Anchor(r, how == "diameter" || how == "radius")).ToList();
                     double u = at.Average(a => a.Item1), v = at.Average(a => a.Item2);
                     // a horizontal or vertical dimension stands off the line it measures
                     p.Dims.Add(new Dim
                     {
-                        How = how, Refs = refs, Source = src, Value = J.Num(q, "value", 0), Driven = driven,
-                        Name = J.Str(q, "name"), Eq = J.Str(q, "eq"),
+                        How = how, Refs = refs, Source = src, Value = J.Num(con, "value", 0), Driven = driven,
+                        Name = J.Str(con, "name"), Eq = J.Str(con, "eq"),
                         LabelU = u + (how == "vertical" ? 10 : 0), LabelV = v + (how == "horizontal" ? 10 : 0),
                     });
                     continue;
