@@ -14,10 +14,10 @@ namespace OpenSketch.Sw.App
         /// </summary>
         private const string NetCategory = "{62C8FE65-4EBB-45E7-B440-6E39B2CDBF29}";
 
-        private const string AddInGuid = "275256ff-b73a-4e4f-9ea8-842b6626d471";
-        private const string AddInProgId = "OpenSketch.Sw.SwAddin";
-        private const string LauncherGuid = "ed25919a-7e4a-4a08-a2db-4c69ae22b1ea";
-        private const string LauncherProgId = "OpenSketch.Sw.Launcher";
+        private const string AddInGuid = SwAddin.ClassId;
+        private const string AddInProgId = SwAddin.ProgIdName;
+        private const string LauncherGuid = Launcher.ClassId;
+        private const string LauncherProgId = Launcher.ProgIdName;
 
 
         // The macro that starts the link inside SOLIDWORKS. If OpenSketch.swb is not
@@ -140,8 +140,8 @@ namespace OpenSketch.Sw.App
                 {
                     // Default value 1 here is the same flag as the per-user AddIns entry.
                     key.SetValue(null, 1, RegistryValueKind.DWord);
-                    key.SetValue("Title", "OpenSketch");
-                    key.SetValue("Description", "Claude builds parts and assemblies in SOLIDWORKS (OpenSketch link)");
+                    key.SetValue("Title", SwAddin.Title);
+                    key.SetValue("Description", SwAddin.Description);
                 }
                 return true;
             }
@@ -180,7 +180,6 @@ namespace OpenSketch.Sw.App
             // Runs before registration so the DLL loads when SOLIDWORKS first creates the class.
             Unblock();
 
-            bool list;
             using (RegistryKey hkcu = Hkcu())
             using (RegistryKey classes = hkcu.CreateSubKey("Software\\Classes"))
             {
@@ -190,8 +189,8 @@ namespace OpenSketch.Sw.App
                 using (RegistryKey addIn = hkcu.CreateSubKey("Software\\SolidWorks\\AddIns\\{" + AddInGuid + "}"))
                 {
                     addIn.SetValue(null, 1, RegistryValueKind.DWord);
-                    addIn.SetValue("Title", "OpenSketch");
-                    addIn.SetValue("Description", "Claude builds parts and assemblies in SOLIDWORKS (OpenSketch link)");
+                    addIn.SetValue("Title", SwAddin.Title);
+                    addIn.SetValue("Description", SwAddin.Description);
                 }
 
                 using (RegistryKey startup = hkcu.CreateSubKey("Software\\SolidWorks\\AddInsStartup\\{" + AddInGuid + "}"))
@@ -204,12 +203,12 @@ namespace OpenSketch.Sw.App
 
             // Attempted after the per-user keys, so a failure here leaves the per-user install
             // intact.
-            list = TryMachineAddInKey();
+            bool listed = TryMachineAddInKey();
             string macro = WriteMacro();
-            Log.Write("installed for " + Environment.UserName + " from " + Folder + "; add-in list (needs admin): " + (list ? "yes" : "no") + "; macro " + macro);
+            Log.Write("installed for " + Environment.UserName + " from " + Folder + "; add-in list (needs admin): " + (listed ? "yes" : "no") + "; macro " + macro);
 
             return "Installed for " + Environment.UserName + "." + Environment.NewLine + Environment.NewLine +
-                (list
+                (listed
                     ? "Restart SOLIDWORKS: OpenSketch is in Tools > Add-Ins and on the OpenSketch menu." + Environment.NewLine
                     : "Without admin rights SOLIDWORKS may not list the add-in. Then use the macro (no admin needed):" + Environment.NewLine +
                       "Tools > Macro > Run > " + macro + Environment.NewLine +
