@@ -439,7 +439,7 @@ namespace OpenSketch.Sw
             {
                 r["stopped_at"] = refused;
                 // The result is thrown with the error so the caller sees which features were made.
-                // They are not notRemoved.
+                // They are not undone.
                 throw new UserError("Stopped at " + refused + ". The features before it were made and kept.", r);
             }
             return r;
